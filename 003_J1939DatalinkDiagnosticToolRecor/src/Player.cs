@@ -210,16 +210,14 @@ namespace J1939DatalinkDiagnosticTool.Recording
                 }
                 else
                 {
-                    // The batch is only raised when a later entry is found; entries sharing the
-                    // final timestamp are never raised because the loop ends without reaching this
-                    // branch.
-                    if (statistics.Count > 0 && this.SnapshotCanBusStatisticsUpdated != null)
-                        this.SnapshotCanBusStatisticsUpdated(this, new SnapshotCanBusStatisticsUpdatedEventArgs(this.currentTimestamp, statistics));
                     nextTimestamp = Math.Min(nextTimestamp, statistic.SystemTimeTicks);
                     this.busStatisticsIndex = index;
                     break;
                 }
             }
+            // The batch is raised once the scan ends, also for the entries at the final timestamp.
+            if (statistics.Count > 0 && this.SnapshotCanBusStatisticsUpdated != null)
+                this.SnapshotCanBusStatisticsUpdated(this, new SnapshotCanBusStatisticsUpdatedEventArgs(this.currentTimestamp, statistics));
 
             // INFO: End of recording, stop playback
             if (EndOfRecording)

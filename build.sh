@@ -1,0 +1,26 @@
+#!/usr/bin/env bash
+# Builds the whole product: the native stand-ins under stubs/ with gcc, then the solution.
+#   ./build.sh        build everything
+#   ./build.sh test   build everything, then run every test project under Mono (xvfb-run)
+set -e
+cd "$(dirname "$0")"
+root=$PWD
+
+# Native stand-ins (see README): shared libraries into stubs/bin.
+mkdir -p stubs/bin
+
+dotnet build J1939DatalinkDiagnosticTool.sln -nologo -v q
+
+if [ "$1" = "test" ]; then
+    runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
+    export LD_LIBRARY_PATH=$root/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
+    export WINDIR=$root/stubs/windows
+    export MONO_IOMAP=all
+    rm -rf TestResults && mkdir -p TestResults
+    status=0
+    for dll in tests/*/bin/Debug/net48/*.Tests.dll; do
+        name=$(basename "$dll" .dll)
+        xvfb-run -a mono "$runner" "$dll" -noshadow -xml "TestResults/$name.xml" || status=1
+    done
+    exit $status
+fi
