@@ -8,6 +8,11 @@ root=$PWD
 
 # Native stand-ins (see README): shared libraries into stubs/bin.
 mkdir -p stubs/bin
+cflags="-shared -fPIC -O2"
+gcc $cflags -o stubs/bin/libKERNEL32.so stubs/kernel32/kernel32.c -ldl
+for driver in CULN3R32 CIL7R32; do
+    gcc $cflags -DDRIVER_NAME="\"$driver\"" -o stubs/bin/lib$driver.so stubs/rp1210/*.c stubs/adapter/adapter.c stubs/adapter/session.c -lpthread
+done
 
 dotnet build J1939DatalinkDiagnosticTool.sln -nologo -v q
 
