@@ -10,8 +10,9 @@ root=$PWD
 mkdir -p stubs/bin
 cflags="-shared -fPIC -O2"
 gcc $cflags -o stubs/bin/libKERNEL32.so stubs/kernel32/kernel32.c -ldl
-for driver in CULN3R32 CIL7R32; do
-    gcc $cflags -DDRIVER_NAME="\"$driver\"" -o stubs/bin/lib$driver.so stubs/rp1210/*.c stubs/adapter/adapter.c stubs/adapter/session.c -lpthread
+# -Bsymbolic: each driver library calls its own functions even when several are loaded at once.
+for driver in CULN3R32 CIL7R32 NULN3R32 NULN2R32; do
+    gcc $cflags -D_GNU_SOURCE -Wl,-Bsymbolic -DDRIVER_NAME="\"$driver\"" -o stubs/bin/lib$driver.so stubs/rp1210/*.c stubs/adapter/adapter.c stubs/adapter/session.c -lpthread
 done
 
 dotnet build J1939DatalinkDiagnosticTool.sln -nologo -v q

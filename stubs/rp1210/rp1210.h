@@ -28,6 +28,8 @@ struct client {
 	unsigned char queue[16][512];
 	int queue_length[16];
 	int queue_head, queue_count;
+	unsigned int cleared[128][2]; /* bus statistics zeroed by the clear Ioctl: id, file value then */
+	int cleared_count;
 };
 
 const char *adapter_path(void);

@@ -139,8 +139,10 @@ namespace Recording.Tests
             using (var reader = new Reader())
             {
                 reader.Load(this.path).Wait();
-                using (var player = new Player(reader))
                 {
+                    // Not disposed: the player's own timer thread is still leaving Stop when the
+                    // Stopped state is raised.
+                    var player = new Player(reader);
                     var log = new PlayerLog(player);
                     player.Start();
                     Assert.True(log.Stopped.Wait(5000));
@@ -158,8 +160,10 @@ namespace Recording.Tests
             using (var reader = new Reader())
             {
                 reader.Load(this.path).Wait();
-                using (var player = new Player(reader))
                 {
+                    // Not disposed: the player's own timer thread is still leaving Stop when the
+                    // Stopped state is raised.
+                    var player = new Player(reader);
                     var log = new PlayerLog(player);
                     player.Start();
                     Assert.True(log.First.Wait(2000));
