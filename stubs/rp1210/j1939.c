@@ -10,6 +10,7 @@
  *       <data> is hex digits, two a byte, e.g. 0102FF.
  *   SPEED=<text>       SendCommand 45 (connection speed) answers it as ASCII, e.g. 250000.
  *   BATTERY=<text>     SendCommand 14 with the data {4, 3} (battery voltage) answers it as ASCII.
+ *   SendCommand 256 (suspend CAN network traffic) is accepted.
  *   CONFIG=<parameter> <value>
  *       RP1210_Ioctl GET_CONFIG (0x01), one line a parameter, e.g. the cable id items
  *       0x010000-0x010003; a parameter without a line is not supported.
@@ -129,6 +130,9 @@ short j1939_command(struct client *c, const char *path, short command, unsigned 
 		return answer(path, "SPEED", data, size);
 	if (command == 14 && data != NULL && size >= 2 && data[0] == 4 && data[1] == 3)
 		return answer(path, "BATTERY", data, size);
+	/* 256: SuspendCanNetworkTraffic, which the tool sends before it reads; accepted. */
+	if (command == 256)
+		return 0;
 	return ERR_COMMAND_NOT_SUPPORTED;
 }
 

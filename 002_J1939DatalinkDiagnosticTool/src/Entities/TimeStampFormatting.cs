@@ -41,7 +41,7 @@ namespace J1939DatalinkDiagnosticTool.Entities
         /// <summary>
         /// When fromSeconds is false, the argument is read as milliseconds despite its name.
         /// </summary>
-        public static string FormatTimeStamp(double elapsedTimeInSeconds, bool fromSeconds)
+        public static string FormatTimeStamp(double elapsedTimeInSeconds, bool fromSeconds = false)
         {
             TimeSpan start;
 

@@ -184,6 +184,8 @@ namespace J1939DatalinkDiagnosticTool.Services
 
                 return (long)timeSpan.TotalSeconds;
             }
+
+            set { this.ChangeCurrentTimestamp(value * 1000.0); }
         }
 
         public async System.Threading.Tasks.Task Start(string recordingFile)

@@ -18,7 +18,7 @@ namespace J1939DatalinkDiagnosticTool.View
         {
             // Only the application-closing notification saves settings; the bool content is
             // ignored.
-            if (message.Notification == Constants.ApplicationClosing)
+            if (message.Notification == NotificationTokens.ApplicationClosing)
             {
                 ((SettingsViewModel)DataContext).ViewClosingCommand.Execute(null);
             }

@@ -115,7 +115,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel.Graphs
         {
             switch (e.ConnectionType)
             {
-                case ConnectionType.Monitoring:
+                case ConnectionType.Connected:
                     this.Start();
                     break;
 
