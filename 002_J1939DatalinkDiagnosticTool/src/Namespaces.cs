@@ -3,8 +3,6 @@ namespace J1939DatalinkDiagnosticTool.Interfaces { }
 
 namespace J1939DatalinkDiagnosticTool.Models { }
 
-namespace J1939DatalinkDiagnosticTool.Model { }
-
 namespace J1939DatalinkDiagnosticTool.Entities.CanBusStatistics { }
 
 namespace Abt.Controls.SciChart.Visuals.Annotations { }

@@ -1,5 +1,5 @@
 using GalaSoft.MvvmLight.Threading;
-using J1939DatalinkDiagnosticTool.Model;
+using J1939DatalinkDiagnosticTool.ViewModel.Playback;
 using J1939DatalinkDiagnosticTool.ViewModel;
 using System.ComponentModel;
 using System.Windows.Controls;

@@ -37,7 +37,7 @@ namespace J1939DatalinkDiagnosticTool.View.Playback
 
         private void DataGridRow_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            IEcu module = FoundModules.SelectedItem as IEcu;
+            SnapshotModule module = FoundModules.SelectedItem as SnapshotModule;
 
             if (module == null)
             {
