@@ -14,6 +14,8 @@ gcc $cflags -o stubs/bin/libKERNEL32.so stubs/kernel32/kernel32.c -ldl
 for driver in CULN3R32 CIL7R32 NULN3R32 NULN2R32; do
     gcc $cflags -D_GNU_SOURCE -Wl,-Bsymbolic -DDRIVER_NAME="\"$driver\"" -o stubs/bin/lib$driver.so stubs/rp1210/*.c stubs/adapter/adapter.c stubs/adapter/session.c -lpthread
 done
+# The wireless adapters' stand-in (a program; see README).
+gcc -O2 -o stubs/bin/usblink-wireless stubs/wireless/wireless.c stubs/adapter/adapter.c stubs/adapter/session.c
 
 dotnet build J1939DatalinkDiagnosticTool.sln -nologo -v q
 
