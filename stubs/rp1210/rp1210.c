@@ -84,6 +84,7 @@ short RP1210_ClientConnect(void *hwnd, short device, const char *protocol, int t
 		channel = strcasestr(protocol, "Channel=");
 		clients[id].channel = channel ? atoi(channel + 8) : 1;
 		clients[id].stamp = adapter_stamp(adapter_path());
+		clients[id].reported = 1;
 	}
 	pthread_mutex_unlock(&lock);
 	return id < MAX_CLIENTS ? id : ERR_CLIENT_AREA_FULL;
@@ -101,25 +102,30 @@ short RP1210_ClientDisconnect(short id)
 	return result;
 }
 
-/* info[0] bit 0: the adapter is attached. Blocking, it waits until that changes and answers
+/* info[0] bit 0: the adapter is attached. Blocking, it waits until that differs from what this
+ * client was last told (so a change between two calls is not missed) and answers
  * ERR_DLL_NOT_INITIALIZED ("lost"), or ERR_CLIENT_DISCONNECTED once the client is gone. */
 short RP1210_GetHardwareStatus(short id, unsigned char *info, short size, short block)
 {
+	struct client *c = client_of(id);
 	int present;
-	if (client_of(id) == NULL)
+	if (c == NULL)
 		return ERR_CLIENT_DISCONNECTED;
 	present = adapter_present(adapter_path());
 	if (info != NULL && size > 0) {
 		memset(info, 0, size);
 		info[0] = present ? 1 : 0;
 	}
-	if (!block)
+	if (!block) {
+		c->reported = present;
 		return present ? 0 : ERR_HARDWARE_NOT_RESPONDING;
-	while (adapter_present(adapter_path()) == present) {
+	}
+	while (adapter_present(adapter_path()) == c->reported) {
 		usleep(100000);
 		if (client_of(id) == NULL)
 			return ERR_CLIENT_DISCONNECTED;
 	}
+	c->reported = !c->reported;
 	return ERR_DLL_NOT_INITIALIZED;
 }
 

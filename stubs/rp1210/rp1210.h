@@ -25,6 +25,7 @@ struct client {
 	int channel;          /* J1939 "Channel=N", else 1 */
 	int next_message;     /* J1939: index of the next MESSAGE line to hand out */
 	unsigned long stamp;  /* settings: the adapter file as last seen */
+	int reported;         /* whether the adapter was attached at the last hardware status */
 	unsigned char queue[16][512];
 	int queue_length[16];
 	int queue_head, queue_count;
