@@ -22,6 +22,9 @@ const char *adapter_get(const char *path, const char *key, const char *def, char
 /* A hash of the whole file (0 when absent), to see that it changed. */
 unsigned long adapter_stamp(const char *path);
 
+/* StartConfigSession's command byte, which names the adapter a session is for. */
+#define START_SESSION 0x01
+
 /* The adapter's answer to one configuration session request (request[0] is the command byte);
  * the reply begins with the success byte. Returns the reply's length. (stubs/adapter/session.c) */
 int session_answer(const char *path, const unsigned char *request, int length, unsigned char *reply, int size);

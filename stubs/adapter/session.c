@@ -27,7 +27,6 @@
 #include <stdio.h>
 #include <string.h>
 
-#define START_SESSION 0x01
 #define END_SESSION 0x02
 
 static const struct {
