@@ -217,11 +217,6 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
 	return f != NULL;
 }
 
-int WritePrivateProfileStringA(const char *section, const char *key, const char *value, const char *file)
-{
-	return WritePrivateProfileString(section, key, value, file);
-}
-
 void *LoadLibraryA(const char *name)
 {
 	char path[MAX_PATH_LEN], base[MAX_PATH_LEN], so[MAX_PATH_LEN];
@@ -245,11 +240,6 @@ void *LoadLibraryA(const char *name)
 	}
 	snprintf(so, sizeof so, "lib%s.so", base);
 	return dlopen(so, RTLD_NOW);
-}
-
-void *LoadLibrary(const char *name)
-{
-	return LoadLibraryA(name);
 }
 
 void *GetProcAddress(void *module, const char *name)
