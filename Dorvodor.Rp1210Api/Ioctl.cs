@@ -107,6 +107,16 @@ namespace Dorvodor.Rp1210Api.Ioctl
         CANLOWVO = CAN_LBUS_VOLTS,
         GET_LOW_VOLTAGE = CAN_LBUS_VOLTS,
         J1939REMOTE = CAN_LBUS_VOLTS,
+        J1939NUMNEGATIVE = WARN_STATE,
+        J1939NUMPOSITIVE = CHIP_STATE,
+        SENTREQUEST = ACK_ERRORS,
+        EXTENDTXMDATA = BUSOFF_STATE,
+        EXTENDTXMMDATA = BUSOFF_COUNT,
+        EXTENDRXMDATA = WARN_COUNT,
+        RXMMDATA = TRANSMIT_TIMEOUTS,
+        RXMDATA = RECEIVE_BUFFER_OVERFLOWS,
+        TXMMDATA = SUCCESSFUL_TRANSMITS,
+        TXMDATA = SUCCESSFUL_RECEIVES,
 
         // Statistics that the adapter does not report.
         vBattery1 = 256,
@@ -129,15 +139,5 @@ namespace Dorvodor.Rp1210Api.Ioctl
         Vpwr,
         BatteryVoltage_Volts,
         ECUVoltage_Volts,
-        J1939NUMNEGATIVE,
-        J1939NUMPOSITIVE,
-        SENTREQUEST,
-        EXTENDTXMDATA,
-        EXTENDTXMMDATA,
-        EXTENDRXMDATA,
-        RXMMDATA,
-        RXMDATA,
-        TXMMDATA,
-        TXMDATA,
     }
 }

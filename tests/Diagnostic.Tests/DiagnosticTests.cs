@@ -7,6 +7,7 @@ using J1939DatalinkDiagnosticTool.Entities;
 using J1939DatalinkDiagnosticTool.Recording;
 using J1939DatalinkDiagnosticTool.Services;
 using J1939DatalinkDiagnosticTool.ViewModel;
+using J1939DatalinkDiagnosticTool.ViewModel.Playback;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -349,6 +350,13 @@ namespace Diagnostic.Tests
                 Assert.Contains(moduleEvents, d => d.ModuleId == engine.Id && d.MessageTimeStampDelta == 200);
                 Assert.Contains(statistics, s => s.ParameterId == BusStatsParamId.TOTAL_BUSLOAD && s.Current == "12");
                 Assert.Contains(statistics, s => s.ParameterId == BusStatsParamId.TOTAL_CAN_ERRORS && s.Current == "5");
+
+                // The CAN Bus Statistics page, its handler run here on the UI thread, fills both grids.
+                var page = new PlaybackCanBusStatisticsViewModel(new PlaybackService());
+                typeof(PlaybackCanBusStatisticsViewModel).GetMethod("PlaybackService_CanBusStatisticUpdated", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(page, new object[] { playback, new SnapshotCanBusStatisticsUpdatedEventArgs(0, statistics) });
+                Assert.Equal(9, page.MainStats.Count);
+                Assert.Equal(10, page.OtherStats.Count);
             }
             finally
             {
