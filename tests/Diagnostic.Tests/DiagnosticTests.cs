@@ -248,10 +248,17 @@ namespace Diagnostic.Tests
         {
             WriteAdapter(Messages);
             var modules = FreshModules();
+            // The connection bar over a connection service of its own, which no notification moves
+            // later: the bar's connection handling needs WPF.
+            var connection = new ConnectionService(this.rp1210, new StatisticsStarts());
+            Messenger.Default.Unregister(connection);
+            var record = new ConnectionBarViewModel(connection, modules, ServiceLocator.Current.GetInstance<IRecordingService>(), new PlaybackService()).StartRecordingCommand;
+            Assert.False(record.CanExecute(null));
             short client = Connect();
 
             ReadAndParse(this.rp1210, client);
 
+            Assert.True(record.CanExecute(null));
             Assert.Equal(new uint[] { 0, 3 }, modules.Modules.Select(m => m.SourceAddress));
             var engine = modules.Modules[0];
             Assert.Equal("Engine #1", engine.ModuleDescription);

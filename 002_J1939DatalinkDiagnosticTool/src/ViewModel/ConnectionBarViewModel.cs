@@ -184,7 +184,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
 
         public ICommand StartRecordingCommand
         {
-            get { return startRecordingCommand ?? (startRecordingCommand = new RelayCommand(StartRecording)); }
+            get { return startRecordingCommand ?? (startRecordingCommand = new RelayCommand(StartRecording, CanExecuteStartRecording)); }
         }
 
         public ICommand StopRecordingCommand
