@@ -26,11 +26,10 @@ namespace J1939DatalinkDiagnosticTool.Converters
 
       switch (busStatsParamId)
       {
-        // RxError and BusDiag read a third binding value, so their bindings must pass at least
-        // three values or the indexer throws.
+        // RxError and BusDiag read a third binding value, a bool; without one they show no error.
         case BusStatsParamId.RxError:
         case BusStatsParamId.BusDiag:
-          return (bool)values[2];
+          return values.Length > 2 && values[2] is bool error && error;
         // An empty or null reading is treated as bus-off, so a missing value shows as an error.
         case BusStatsParamId.BusOff:
           string busOff = values[1] as string;

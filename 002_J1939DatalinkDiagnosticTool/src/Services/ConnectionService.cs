@@ -184,6 +184,10 @@ namespace J1939DatalinkDiagnosticTool.Services
             {
                 result = VerifyAndCompleteConnect();
             }
+            catch (Exception)
+            {
+                ConnectionStatus = ConnectionStatus.VciConnectionError;
+            }
             finally
             {
                 // finally makes sure the state never stays at Connecting, even if the connect

@@ -160,14 +160,17 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
 
         /// <summary>
         /// Only *.rec files directly inside the folder are listed; subfolders are not searched.
-        /// Directory.GetFiles throws if the folder does not exist.
+        /// A folder that does not exist lists nothing.
         /// </summary>
         private async Task<List<string>> GetFileList()
         {
             var fileList = new List<string>();
             await Task.Run(() =>
             {
-                fileList = new List<string>(Directory.GetFiles(recordingsLocation, @"*.rec"));
+                if (Directory.Exists(recordingsLocation))
+                {
+                    fileList = new List<string>(Directory.GetFiles(recordingsLocation, @"*.rec"));
+                }
                 return;
             });
             //sort list

@@ -293,8 +293,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel.Playback
         }
 
         /// <summary>
-        /// This expects all seven main-list ids to have arrived already. If any is missing,
-        /// FirstOrDefault returns null and the dereferences below throw.
+        /// Stops at the first group whose ids have not all arrived yet.
         /// </summary>
         private void OnShowHideBusStats()
         {
@@ -302,6 +301,10 @@ namespace J1939DatalinkDiagnosticTool.ViewModel.Playback
             SnapshotBusStatistics acknowledgedStat = MainStats.FirstOrDefault(o => o.ParameterId == BusStatsParamId.J1939ACKNOWLEDGED);
             SnapshotBusStatistics longMsgOrArbLostStat = MainStats.FirstOrDefault(o => o.ParameterId == BusStatsParamId.J1939LONGMSGORARBLOST);
             SnapshotBusStatistics notAckStat = MainStats.FirstOrDefault(o => o.ParameterId == BusStatsParamId.J1939NOTACK);
+            if (shortMsgOrArbWonStat == null || acknowledgedStat == null || longMsgOrArbLostStat == null || notAckStat == null)
+            {
+                return;
+            }
 
             // SubItemsShown is nullable. If the flag was never set, negating null stays null, and
             // the bool cast on the next line then throws.
@@ -313,6 +316,10 @@ namespace J1939DatalinkDiagnosticTool.ViewModel.Playback
             SnapshotBusStatistics totErrorStat = MainStats.FirstOrDefault(o => o.ParameterId == BusStatsParamId.TOTALERRORS);
             SnapshotBusStatistics errorFramesStat = MainStats.FirstOrDefault(o => o.ParameterId == BusStatsParamId.J1939ERRORFRAMES);
             SnapshotBusStatistics overloadFramesStat = MainStats.FirstOrDefault(o => o.ParameterId == BusStatsParamId.J1939OVERLOADFRAMES);
+            if (totErrorStat == null || errorFramesStat == null || overloadFramesStat == null)
+            {
+                return;
+            }
 
             // The error-frame group is toggled separately from the arbitration group. Both flip on
             // every press, and they stay in step only because both start collapsed.
