@@ -183,12 +183,12 @@ namespace J1939DatalinkDiagnosticTool.Entities
         public static void CopyEcu(IEcu from, IEcu to)
         {
             to.Channel = from.Channel;
-            // First claim time is set before the current one, because the current setter computes
-            // the delta from it.
+            // First claim time is set before the current one, and the last message time before the
+            // current one, because each current setter computes its delta from the other.
             to.ClaimAddressFirstTimestampInMs = from.ClaimAddressFirstTimestampInMs;
             to.ClaimAddressCurrentMessageTimestampInMs = from.ClaimAddressCurrentMessageTimestampInMs;
-            to.CurrentMessageTimeStampInMs = from.CurrentMessageTimeStampInMs;
             to.LastMessageTimeStampInMs = from.LastMessageTimeStampInMs;
+            to.CurrentMessageTimeStampInMs = from.CurrentMessageTimeStampInMs;
             to.ModuleDescription = from.ModuleDescription;
             to.SourceAddress = from.SourceAddress;
             to.NAME = from.NAME;

@@ -39,13 +39,11 @@ namespace J1939DatalinkDiagnosticTool.Services
                     this.UpdateModule(foundEcu, ecu, ecu.CurrentMessageTimeStampInMs);
                     return;
                 }
-            }
 
-            // A new module starts with its last timestamp equal to its current one, so the first
-            // interval it reports is zero.
-            ecu.LastMessageTimeStampInMs = ecu.CurrentMessageTimeStampInMs;
-            lock (this.Modules)
-            {
+                // A new module starts with its last timestamp equal to its current one, so the
+                // first interval it reports is zero. It is added under the same lock as the
+                // lookup, so two reports of one new controller add it once.
+                ecu.LastMessageTimeStampInMs = ecu.CurrentMessageTimeStampInMs;
                 this.Modules.Add(ecu);
             }
 
@@ -60,7 +58,7 @@ namespace J1939DatalinkDiagnosticTool.Services
 
         public void UpdateModule(IEcu foundEcu, IEcu ecu, ulong currentMessageTimeStamp)
         {
-            ecu.LastMessageTimeStampInMs = ecu.CurrentMessageTimeStampInMs;
+            ecu.LastMessageTimeStampInMs = foundEcu.CurrentMessageTimeStampInMs;
             ecu.CurrentMessageTimeStampInMs = currentMessageTimeStamp;
             ecu.CurrentSystemDateTimeTicks = DateTime.Now.Ticks;
             ecu.ClaimAddressCurrentMessageTimestampInMs = currentMessageTimeStamp;

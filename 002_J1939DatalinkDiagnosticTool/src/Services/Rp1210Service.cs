@@ -242,8 +242,8 @@ namespace J1939DatalinkDiagnosticTool.Services
                 return null;
             }
 
-            // Returns all 255 buffer bytes, not only the received length.
-            return new List<byte>(message);
+            // The return code is the received length.
+            return new List<byte>(message).GetRange(0, returnCode);
         }
 
         public short GetBusStats(short clientId, ConfigItem[] configItems)
