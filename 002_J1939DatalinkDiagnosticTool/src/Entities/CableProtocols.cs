@@ -26,12 +26,12 @@ namespace J1939DatalinkDiagnosticTool.Entities {
         public bool SwCan { get; set; }
 
         /// <summary>
-        /// Only sets flags to true and never clears them, so changing the family on one instance
-        /// keeps flags from the earlier family. Unknown families, including DefaultValue and
-        /// ProductionTest, set nothing.
+        /// Clears every flag, then sets those of the family. Unknown families, including
+        /// DefaultValue and ProductionTest, set nothing.
         /// </summary>
         public void SetSupportedProtocols(uint cableFamily)
         {
+            Can1 = Can2 = Can3 = J1708 = IsoK = IsoL = Baud160 = Aldl = J1850 = SwCan = false;
             switch(cableFamily)
             {
                 case CableModels.Locking9Pin:

@@ -32,8 +32,8 @@ namespace J1939DatalinkDiagnosticTool.Entities
 
         public override string ToString()
         {
-            // Throws when built with the state-only constructor, because Modules stays null.
-            return string.Format(Strings.ModuleConnectionStateString, this.State, this.Modules.Count);
+            // Built with the state-only constructor, Modules stays null and counts as none.
+            return string.Format(Strings.ModuleConnectionStateString, this.State, this.Modules?.Count ?? 0);
         }
     }
 }

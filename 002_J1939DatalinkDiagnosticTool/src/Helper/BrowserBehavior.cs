@@ -44,19 +44,19 @@ namespace J1939DatalinkDiagnosticTool.Helper
         }
 
         /// <summary>
-        /// Registered as System.Uri, while the get and set accessors use string; the change handler
-        /// reacts only to a Uri value.
+        /// Registered as System.Uri, as its get and set accessors are; a null Uri collapses the
+        /// browser.
         /// </summary>
         public static readonly DependencyProperty UriProperty = DependencyProperty.RegisterAttached("Uri", typeof(System.Uri), typeof(BrowserBehavior),
             new FrameworkPropertyMetadata(OnUriChanged));
 
         [AttachedPropertyBrowsableForType(typeof(WebBrowser))]
-        public static string GetUri(WebBrowser browser)
+        public static System.Uri GetUri(WebBrowser browser)
         {
-            return (string)browser.GetValue(UriProperty);
+            return (System.Uri)browser.GetValue(UriProperty);
         }
 
-        public static void SetUri(WebBrowser browser, string value)
+        public static void SetUri(WebBrowser browser, System.Uri value)
         {
             browser.SetValue(UriProperty, value);
         }

@@ -62,10 +62,11 @@ namespace J1939DatalinkDiagnosticTool.Services
 
         public T NavigateTo<T>() where T : ViewModelBase
         {
-            // The service locator gives the instance; the previous screen is recorded but not
-            // pushed onto the back stack.
+            // The service locator gives the instance; the previous screen is recorded and pushed
+            // onto the back stack.
             var instance = CommonServiceLocator.ServiceLocator.Current.GetInstance<T>();
 
+            this.previousViewModelBaseStack.Push(this.CurrentlyDisplayedScreen);
             this.PreviouslyDisplayedScreen = this.CurrentlyDisplayedScreen;
             this.CurrentlyDisplayedScreen = instance;
             this.IsBackButtonVisible = !this.IsHome;
