@@ -107,7 +107,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
 
         /// <summary>
         /// The value is in milliseconds. Every assignment seeks the playback service before
-        /// storing, including the assignments made from timer ticks, not only user drags.
+        /// storing; the timer ticks set the field instead.
         /// </summary>
         public double SliderTick
         {
@@ -533,8 +533,8 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
         private void UpdateSliderBarTickLocation(long elapsedTime)
         {
             // The service reports whole seconds while the slider is in milliseconds. For example,
-            // 75 seconds becomes 75000, and the setter also seeks the service to that value.
-            SliderTick = elapsedTime * 1000;
+            // 75 seconds becomes 75000. The field is set, so the tick does not seek the service.
+            sliderTick = elapsedTime * 1000;
             RaisePropertyChanged(nameof(SliderTick));
             RaisePropertyChanged(nameof(SliderToolTip));
         }

@@ -162,6 +162,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel.Graphs
                                 };
 
                                 this.ChannelViewModels.Add(module);
+                                this.Start();
                             }
                         }
                     });
@@ -240,8 +241,8 @@ namespace J1939DatalinkDiagnosticTool.ViewModel.Graphs
         /// </summary>
         private void Start()
         {
-            // With no channels the timer is not started. Channels added later by the update
-            // handler do not start it, so ticks begin at the next Start call.
+            // With no channels the timer is not started. The update handler calls this again when
+            // it adds a channel.
             if (this.ChannelViewModels.Count == 0)
             {
                 return;

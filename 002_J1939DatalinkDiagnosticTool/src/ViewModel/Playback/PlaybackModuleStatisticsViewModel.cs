@@ -287,11 +287,11 @@ namespace J1939DatalinkDiagnosticTool.ViewModel.Playback
                 // Grid modules are matched by Id against the update's ModuleId.
                 SnapshotModule module = modules.FirstOrDefault(o => o.Id == e.Module.ModuleId);
 
-                // The first update for an unknown module during play copies the service's whole
-                // module list into the grid collection.
+                // The first update for an unknown module during play copies the service's modules
+                // that the grid does not list yet into the grid collection.
                 if (module == null && playbackService.IsPlaying)
                 {
-                    foreach (SnapshotModule playbackModule in playbackService.Modules)
+                    foreach (SnapshotModule playbackModule in playbackService.Modules.Where(o => !modules.Contains(o)))
                     {
                         modules.Add(playbackModule);
                     }
