@@ -148,6 +148,12 @@ namespace Diagnostic.Tests
             Assert.Equal(CableModels.Locking9Pin, cable.SupportedProtocols.CableFamily);
             Assert.True(cable.SupportedProtocols.Can3);
             Assert.Equal(20261214u, cable.ProgramDate);
+
+            // Another cable, a 9-pin one with CAN 1 only, read on the same service.
+            WriteAdapter("CONFIG=0x010000 1\nCONFIG=0x010001 0x49A515\nCONFIG=0x010002 20261214\nCONFIG=0x010003 0xBEEF\n");
+            cable = this.rp1210.GetCableId(settings.SelectedVendor, device);
+            Assert.True(cable.SupportedProtocols.Can1);
+            Assert.False(cable.SupportedProtocols.Can3);
         }
 
         /// <summary>
@@ -208,6 +214,14 @@ namespace Diagnostic.Tests
             Assert.Equal(new List<ConnectionType> { ConnectionType.Connecting, ConnectionType.Disconnected }, states);
             Assert.Empty(statistics.Clients);
             Assert.False(this.rp1210.IsConnected);
+
+            // With no vendor selected the connect throws on its worker thread, and ends the same way.
+            var noVendorStates = new List<ConnectionType>();
+            var noVendor = NewConnectionService(statistics, noVendorStates);
+            noVendor.SelectedVendor = null;
+            noVendor.BeginConnect();
+            WaitFor(noVendorStates, ConnectionType.Disconnected);
+            Assert.Equal(ConnectionStatus.VciConnectionError, noVendor.ConnectionStatus);
         }
 
         [Fact]
@@ -246,7 +260,8 @@ namespace Diagnostic.Tests
         [Fact]
         public void TheAdaptersClaimsAndMessagesListTheModulesWithTheirNameAndMessageTimes()
         {
-            WriteAdapter(Messages);
+            // The engine claims its address again at 1500.
+            WriteAdapter(Messages + EngineClaim.Replace("1000", "1500") + "\n");
             var modules = FreshModules();
             // The connection bar over a connection service of its own, which no notification moves
             // later: the bar's connection handling needs WPF.
@@ -255,6 +270,10 @@ namespace Diagnostic.Tests
             var record = new ConnectionBarViewModel(connection, modules, ServiceLocator.Current.GetInstance<IRecordingService>(), new PlaybackService()).StartRecordingCommand;
             Assert.False(record.CanExecute(null));
             short client = Connect();
+            // The claim: timestamp, PGN, priority, source and destination, and the 8-byte NAME.
+            var claim = this.rp1210.ReadMessages(client);
+            Assert.Equal(18, claim.Count);
+            ServiceLocator.Current.GetInstance<IJ1939ParsingService>().ParseMessasge(claim);
 
             ReadAndParse(this.rp1210, client);
 
@@ -269,7 +288,7 @@ namespace Diagnostic.Tests
             Assert.Equal("Engine", engine.NAME.Function.FunctionString);
             Assert.Equal(12345u, engine.NAME.SerialNumber);
             Assert.True(engine.NAME.ArbitraryAddressCapable);
-            Assert.Equal(1300ul, engine.CurrentMessageTimeStampInMs);
+            Assert.Equal(1500ul, engine.CurrentMessageTimeStampInMs);
             Assert.Equal(200ul, engine.MessageTimeStampDelta);
             Assert.Equal(200ul, engine.LongestMessageTimeStampDelta);
 
@@ -360,10 +379,20 @@ namespace Diagnostic.Tests
 
                 // The CAN Bus Statistics page, its handler run here on the UI thread, fills both grids.
                 var page = new PlaybackCanBusStatisticsViewModel(new PlaybackService());
+                page.ShowHideStatsCommand.Execute(null);
                 typeof(PlaybackCanBusStatisticsViewModel).GetMethod("PlaybackService_CanBusStatisticUpdated", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(page, new object[] { playback, new SnapshotCanBusStatisticsUpdatedEventArgs(0, statistics) });
                 Assert.Equal(9, page.MainStats.Count);
                 Assert.Equal(10, page.OtherStats.Count);
+                page.ShowHideStatsCommand.Execute(null);
+                Assert.Equal(J1939DatalinkDiagnosticTool.Strings.HideBusStats, page.ShowHideStatsString);
+
+                // The Recordings page lists the recording, and nothing once its folder is gone.
+                var recordings = new RecordingsViewModel();
+                MethodInfo fileList = typeof(RecordingsViewModel).GetMethod("GetFileList", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.Equal(new[] { file }, Task.Run(() => (Task<List<string>>)fileList.Invoke(recordings, null)).Result);
+                Directory.Delete(Path.GetDirectoryName(file), true);
+                Assert.Empty(Task.Run(() => (Task<List<string>>)fileList.Invoke(recordings, null)).Result);
             }
             finally
             {
@@ -372,6 +401,17 @@ namespace Diagnostic.Tests
                 playback.PlaybackStateChanged -= onState;
                 playback.Exit();
             }
+        }
+
+        [Fact]
+        public void BackReturnsToThePreviousPage()
+        {
+            var navigation = ServiceLocator.Current.GetInstance<INavigationService>();
+            var settings = navigation.NavigateTo<SettingsViewModel>();
+            navigation.NavigateTo<CanBusStatisticsViewModel>();
+
+            Assert.Same(settings, navigation.GetPreviousScreen());
+            Assert.Same(settings, navigation.CurrentlyDisplayedScreen);
         }
 
         /// <summary>Stands in for BusStatisticsService in ConnectionService: records the client ids it is started with.</summary>
