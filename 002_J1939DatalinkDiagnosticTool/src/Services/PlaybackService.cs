@@ -192,9 +192,11 @@ namespace J1939DatalinkDiagnosticTool.Services
         {
             if (this.snapshotPlayer != null)
             {
-                // The old player is disposed but the reference is kept until the new Player
-                // replaces it after loading.
+                // The old player is disposed and dropped, so during loading, or after a failed
+                // load, the service reports no playback and the timer stops querying it.
                 this.snapshotPlayer.Dispose();
+                this.snapshotPlayer = null;
+                this.playbackTimer.Enabled = false;
             }
 
             if (this.snapshotReader != null)
