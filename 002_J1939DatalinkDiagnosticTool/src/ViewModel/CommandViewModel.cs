@@ -100,7 +100,11 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
             get { return isVisible; }
             set
             {                
-                Set(ref isVisible, value);
+                // ShowSubCommands reads isVisible, so its bindings are told of the change too.
+                if (Set(ref isVisible, value))
+                {
+                    RaisePropertyChanged(() => ShowSubCommands);
+                }
             }
         }
 
