@@ -462,10 +462,11 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
                     break;
                 // This is the second half of the close-while-connected path. The flag is only set
                 // after the disconnect has begun, so a save that completes during normal use does
-                // not close the application.
+                // not close the application. A save that completes before the disconnect has
+                // finished leaves the shutdown to the Disconnected state.
                 case "Saving Recording Data Complete":
                     recordingCompletedEvent.Set();
-                    if (closeOnDisconnect)
+                    if (closeOnDisconnect && connectionService.ConnectionType == ConnectionType.Disconnected)
                     {
                         Application.Current.Shutdown();
                     }
@@ -576,7 +577,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
         {
             get
             {
-                return showRecordingsScreenCommand ?? (showRecordingsScreenCommand = new RelayCommand(() => OnPageNavigation<RecordingsViewModel>(), !Connected));
+                return showRecordingsScreenCommand ?? (showRecordingsScreenCommand = new RelayCommand(() => OnPageNavigation<RecordingsViewModel>(), () => !Connected));
             }
         }
 
@@ -608,7 +609,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
         {
             get
             {
-                return showPlaybackModuleGraphCommand ?? (showPlaybackModuleGraphCommand = new RelayCommand(() => OnPageNavigation<PlaybackModuleGraphViewModel>(), playbackService.InPlaybackMode));
+                return showPlaybackModuleGraphCommand ?? (showPlaybackModuleGraphCommand = new RelayCommand(() => OnPageNavigation<PlaybackModuleGraphViewModel>(), () => playbackService.InPlaybackMode));
             }
         }
 
@@ -616,7 +617,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
         {
             get
             {
-                return showPlaybackGraphCommand ?? (showPlaybackGraphCommand = new RelayCommand(() => OnPageNavigation<PlaybackCanBusStaticGraphViewModel>(), playbackService.InPlaybackMode));
+                return showPlaybackGraphCommand ?? (showPlaybackGraphCommand = new RelayCommand(() => OnPageNavigation<PlaybackCanBusStaticGraphViewModel>(), () => playbackService.InPlaybackMode));
             }
         }
 
