@@ -137,7 +137,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel.Playback
                 // the old value. The cast to long drops any fractional tick.
                 this.StartSelectTime = TimeStampFormatting.FormatTimeStamp(TimeSpan.FromTicks((long)value).TotalSeconds, true);
                 this.startSelectTicks = value;
-                RaisePropertyChanged(nameof(StartSelectTime));
+                RaisePropertyChanged(nameof(StartSelectTicks));
             }
         }
 
@@ -150,7 +150,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel.Playback
                 // fractional tick is truncated by the cast to long.
                 this.EndSelectTime = TimeStampFormatting.FormatTimeStamp(TimeSpan.FromTicks((long)value).TotalSeconds, true);
                 this.endSelectTicks = value;
-                RaisePropertyChanged(nameof(EndSelectTime));
+                RaisePropertyChanged(nameof(EndSelectTicks));
             }
         }
 
