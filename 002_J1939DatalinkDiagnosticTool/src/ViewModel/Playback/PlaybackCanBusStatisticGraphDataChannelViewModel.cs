@@ -72,9 +72,8 @@ namespace J1939DatalinkDiagnosticTool.ViewModel.Playback
         /// </summary>
         public SolidColorBrush AnnotationTextColor
         {
-            // The getter always returns a new white brush, so a value passed to the setter is
-            // stored but never read back.
-            get { return new SolidColorBrush(Colors.White); }
+            // Until a brush is set, the getter returns a new white brush.
+            get { return annotationTextColor ?? new SolidColorBrush(Colors.White); }
             set { Set(() => AnnotationTextColor, ref annotationTextColor, value); }
         }
 
