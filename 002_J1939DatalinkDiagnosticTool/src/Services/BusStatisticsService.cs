@@ -125,9 +125,13 @@ namespace J1939DatalinkDiagnosticTool.Services
         private void UpdateDisplay()
         {
             // Non-clearable values are processed before clearable ones, and the view model gets
-            // the statistics only after both have been updated.
-            UpdateNonClearableData();
-            UpdateClearableData();
+            // the statistics only after both have been updated. Locked on Statistics, as ClearData
+            // and the recording copy are, so a clear never runs in the middle of an update.
+            lock (Statistics)
+            {
+                UpdateNonClearableData();
+                UpdateClearableData();
+            }
 
             canBusStatisticsVm.UpdateStatistics(Statistics);
 
@@ -476,13 +480,16 @@ namespace J1939DatalinkDiagnosticTool.Services
             {
                 case 0:
                 case 148:
-                    // On a userReset we also want to clear the threads internal memory
-                    rp1210Service.ClearBusStats(clientId, Statistics.addlClearableConfigs);
-
-                    // Clear all the Extended Stats for each variable
-                    foreach (IExtendedStatistics extendedStatistic in Statistics.ExtStats)
+                    lock (Statistics)
                     {
-                        extendedStatistic.ResetData();
+                        // On a userReset we also want to clear the threads internal memory
+                        rp1210Service.ClearBusStats(clientId, Statistics.addlClearableConfigs);
+
+                        // Clear all the Extended Stats for each variable
+                        foreach (IExtendedStatistics extendedStatistic in Statistics.ExtStats)
+                        {
+                            extendedStatistic.ResetData();
+                        }
                     }
 
                     canBusStatisticsVm.UpdateStatistics(Statistics);
