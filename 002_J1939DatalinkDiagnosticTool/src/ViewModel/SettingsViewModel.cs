@@ -284,7 +284,8 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
             CableIdStatus = Strings.STR_AUTO_1;
 
             // Each device change starts a new thread so the adapter query does not block the UI.
-            // The threads are not tracked or joined.
+            // The threads are not tracked or joined; a thread whose device is no longer selected
+            // when its result reaches the UI thread drops that result.
             var worker = new Thread(GetCableId);
             worker.Start(device);
         }
@@ -294,7 +295,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
             var device = deviceObject as IDeviceInfo;
             // The default count comes from the first J1939 or CAN multi-channel protocol of the
             // selected device.
-            var numberOfChannels = selectedDevice?.MultiChannelProtocols
+            var numberOfChannels = device?.MultiChannelProtocols
                 .Where(protocol => protocol.Protocol.Contains(@"J1939") || protocol.Protocol.Contains(@"CAN"))
                 .FirstOrDefault().NumberOfChannels;
             var cableId = rp1210Service.GetCableId(SelectedVendor, device);
@@ -302,12 +303,13 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
             // at the device default.
             if (cableId.ModelNumber == UInt32.MaxValue || cableId.ModelNumber == 0)
             {
-                DispatcherHelper.CheckBeginInvokeOnUI(() => { CableIdStatus = Strings.CableIdNotSupportedNotFound; });
+                DispatcherHelper.CheckBeginInvokeOnUI(() => { if (device == selectedDevice) CableIdStatus = Strings.CableIdNotSupportedNotFound; });
             }
             else
             {
                 // "X6" gives at least six uppercase hex digits, e.g. 0x1A2B becomes "001A2B".
-                DispatcherHelper.CheckBeginInvokeOnUI(() => { CableIdStatus = cableId.ModelNumber.ToString(@"X6"); });
+                var modelNumber = cableId.ModelNumber;
+                DispatcherHelper.CheckBeginInvokeOnUI(() => { if (device == selectedDevice) CableIdStatus = modelNumber.ToString(@"X6"); });
 
                 // The highest supported CAN flag sets the channel count. If no flag is set, the
                 // device default is kept.
@@ -333,6 +335,11 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
 
             DispatcherHelper.CheckBeginInvokeOnUI(() =>
             {
+                if (device != selectedDevice)
+                {
+                    return;
+                }
+
                 Channels.Clear();
                 // Channels are numbered from 1, e.g. a count of 2 gives {1, 2}.
                 for (uint i = 0; i < numberOfChannels; i++)
