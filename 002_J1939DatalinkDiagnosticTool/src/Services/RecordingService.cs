@@ -113,9 +113,6 @@ namespace J1939DatalinkDiagnosticTool.Services
                 return;
             }
 
-            // Handlers are attached before the recorder starts so its RecordingStarted event is
-            // not missed.
-            this.AddEventHandlers();
             var recordingLocation = ViewModelLocator.SettingsViewModel.RecordingsLocation;
 
             this.recorder.MaxRecordingLength = MaxRecordingLength;
@@ -166,6 +163,9 @@ namespace J1939DatalinkDiagnosticTool.Services
                 System.IO.Directory.CreateDirectory(recordingLocation);
             }
 
+            // Handlers are attached after the setup that can throw, so a failed start leaves none
+            // behind, and before the recorder starts so its RecordingStarted event is not missed.
+            this.AddEventHandlers();
             this.recorder.Start();
         }
 
