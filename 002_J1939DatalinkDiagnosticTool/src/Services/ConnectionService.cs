@@ -220,12 +220,12 @@ namespace J1939DatalinkDiagnosticTool.Services
             {
                 this.clientId = this.rp1210Service.Connect(this.SelectedVendor, this.SelectedDevice, this.SelectedChannel);
 
-                // The baud rate is read before Connected is set, so listeners see the new rate
-                // when the state changes.
+                // The baud rate and status are set before Connected is set, so listeners see the
+                // new rate and no earlier error when the state changes.
                 ConnectionBaudRate = rp1210Service.GetBaudRate(this.clientId);
 
-                ConnectionType = ConnectionType.Connected;
                 ConnectionStatus = ConnectionStatus.None;
+                ConnectionType = ConnectionType.Connected;
             }
             else
             {
