@@ -41,7 +41,8 @@ namespace J1939DatalinkDiagnosticTool.View.Playback
 
         /// <summary>
         /// Reads the shared statistics view model through the locator, not this view's DataContext.
-        /// A null entry means that statistic was absent from the latest update, and a Current text
+        /// A null entry means that statistic was absent from the latest update. As in the live
+        /// view, the error count reads Current and the voltages and bus load read Average; a text
         /// that does not parse as a double is skipped, so the last good value stays shown.
         /// </summary>
         private void UpdateStatistic(Dorvodor.Rp1210Api.Ioctl.BusStatsParamId parameterToUpdate)
@@ -52,7 +53,7 @@ namespace J1939DatalinkDiagnosticTool.View.Playback
                 return;
             }
 
-            if(!Double.TryParse(ViewModelLocator.CanBusStatisticsViewModel.WatchStatistics[parameterToUpdate].Current, out value))
+            if(!Double.TryParse(parameterToUpdate == Dorvodor.Rp1210Api.Ioctl.BusStatsParamId.CanErrorCount ? ViewModelLocator.CanBusStatisticsViewModel.WatchStatistics[parameterToUpdate].Current : ViewModelLocator.CanBusStatisticsViewModel.WatchStatistics[parameterToUpdate].Average, out value))
             {
                 return;
             }
