@@ -337,8 +337,8 @@ namespace J1939DatalinkDiagnosticTool.ViewModel.Playback
             {
                 return;
             }
-            // min and max are ticks from the recording start. With no statistics no channels
-            // exist, so no range is ever set.
+            // min and max are recorded ticks, as the points and the range set during play are.
+            // With no statistics no channels exist, so no range is ever set.
             long min = long.MaxValue;
             long max = 0;
             ChannelViewModels = new ObservableCollection<PlaybackCanBusStatisticGraphDataChannelViewModel>();
@@ -347,7 +347,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel.Playback
             {
                 AddStatisticToDataSeries(busStatistic.SystemTimeTicks , busStatistic);
 
-                long ticks = busStatistic.SystemTimeTicks - playbackService.StartTimestamp;
+                long ticks = busStatistic.SystemTimeTicks;
                 min = Math.Min(min, ticks);
                 max = Math.Max(max, ticks);
             }
