@@ -22,7 +22,7 @@ namespace J1939DatalinkDiagnosticTool.Recording
         public SnapshotWriter(string path)
         {
             filePath = path;
-            fileStream = new System.IO.FileStream(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write, writeBufferSize);
+            fileStream = new System.IO.FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Write, writeBufferSize);
             writer = new System.IO.StreamWriter(fileStream);
             // AutoFlush sends every WriteLine straight to the stream, so Length reflects the text
             // written so far.

@@ -59,9 +59,12 @@ namespace Recording.Tests
         [Fact]
         public void StopWritesEverySectionAndEndsWithAnEmptyStatus()
         {
+            // A longer file already at the path is replaced, not written over from the start.
+            File.WriteAllLines(this.path, Enumerable.Repeat("STALE", 10000));
             List<string> statuses = Record(new long[] { 0, 10 }, new long[] { 0 });
 
             string[] lines = File.ReadAllLines(this.path);
+            Assert.DoesNotContain("STALE", lines);
             Assert.Equal(new[] { "[HEADER]", "ApplicationVersion§v1.2.3.4", "SessionName§Session 1", "StartTime§12/14/2026 10:00:00", "StopTime§12/14/2026 10:00:05", "ElapsedTime§5000" }, lines.Take(6));
             Assert.Contains("[MODULES]", lines);
             Assert.Contains("0§1§Engine #1§Cummins§On-Highway§77§True§§§0", lines);
