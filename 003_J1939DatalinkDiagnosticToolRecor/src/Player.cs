@@ -37,7 +37,7 @@ namespace J1939DatalinkDiagnosticTool.Recording
             this.reader = reader;
             this.state = PlayerState.None;
             // The timer is created disarmed; it only fires once Start or Resume arms it, and every
-            // callback re-arms it as a one-shot.
+            // callback while playing re-arms it as a one-shot.
             this.timer = new Timer(new TimerCallback(TimerCallback), null, Timeout.Infinite, Timeout.Infinite);
         }
 
@@ -90,6 +90,7 @@ namespace J1939DatalinkDiagnosticTool.Recording
             {
                 this.startTimestamp = GetStartTimestamp();
                 this.currentTimestamp = this.startTimestamp;
+                this.previousTimestamp = this.startTimestamp;
                 this.modulesDataIndex = 0;
                 this.busStatisticsIndex = 0;
             }
@@ -234,6 +235,8 @@ namespace J1939DatalinkDiagnosticTool.Recording
             long currentTime = (long)start.TotalMilliseconds;
             long sleepTime = nextTime - currentTime;
 
+            // Resume waits from the batch just raised to the next one.
+            this.previousTimestamp = this.currentTimestamp;
             this.currentTimestamp = nextTimestamp;
 
             // Time spent raising events is taken off the wait so playback keeps the recorded
@@ -243,6 +246,10 @@ namespace J1939DatalinkDiagnosticTool.Recording
             sleepTime = Math.Max(sleepTime - endTicks, 0);
 
             this.timer.Change(sleepTime, Timeout.Infinite);
+            // Pause or Stop may have come while the batch was raised; they set the state before
+            // disarming, so checking it after re-arming leaves the timer disarmed either way.
+            if (this.PlaybackState != PlayerState.Playing)
+                this.timer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         /// <summary>
