@@ -148,6 +148,7 @@ namespace J1939DatalinkDiagnosticTool.Recording
 
 		public void Dispose()
 		{
+			this.writer?.Dispose();
 		}
 
 		#endregion
