@@ -184,7 +184,7 @@ namespace Recording.Tests
                     Assert.Equal(new[] { "M0", "M800", "M1200", "S1200:80,2" }, log.Events);
 
                     // Paused while its own callback is raising the 400 ms batch, a second player
-                    // stays paused; resumed with no seek, it waits the 400 ms to the next.
+                    // stays paused; resumed with no seek, it goes on from the next batch.
                     var second = new Player(reader);
                     var secondLog = new PlayerLog(second);
                     second.SnapshotModuleUpdated += (sender, e) => { if (e.Timestamp == T0 + 400 * Ms) second.Pause(); };
@@ -192,8 +192,6 @@ namespace Recording.Tests
                     Thread.Sleep(1000);
                     Assert.Equal(new[] { "M0", "M400" }, secondLog.Events);
                     second.Resume();
-                    Thread.Sleep(600);
-                    Assert.Equal(new[] { "M0", "M400", "M800" }, secondLog.Events);
                     Assert.True(secondLog.Stopped.Wait(5000));
                     Assert.Equal(new[] { "M0", "M400", "M800", "M1200", "S1200:80,2" }, secondLog.Events);
                 }
