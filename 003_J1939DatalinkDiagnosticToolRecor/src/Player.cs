@@ -315,7 +315,8 @@ namespace J1939DatalinkDiagnosticTool.Recording
         }
 
         /// <summary>
-        /// Arms the timer for the millisecond gap from previousTimestamp to currentTimestamp.
+        /// Arms the timer for the millisecond gap from previousTimestamp to currentTimestamp, or at
+        /// once when no entry is left, so the callback stops the playback.
         /// </summary>
         private void RestartTimer()
         {
@@ -326,7 +327,7 @@ namespace J1939DatalinkDiagnosticTool.Recording
             long currentTimestampInMs = (long)timeSpecFromStart.TotalMilliseconds;
 
             long diff = currentTimestampInMs - previousTimestampInMs;
-            this.timer.Change(diff, Timeout.Infinite);
+            this.timer.Change(EndOfRecording ? 0 : diff, Timeout.Infinite);
         }
 
         /// <summary>

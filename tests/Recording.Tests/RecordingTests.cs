@@ -194,6 +194,16 @@ namespace Recording.Tests
                     second.Resume();
                     Assert.True(secondLog.Stopped.Wait(5000));
                     Assert.Equal(new[] { "M0", "M400", "M800", "M1200", "S1200:80,2" }, secondLog.Events);
+
+                    // Paused, moved to the last batch and resumed, a third player stops.
+                    var third = new Player(reader);
+                    var thirdLog = new PlayerLog(third);
+                    third.SnapshotModuleUpdated += (sender, e) => third.Pause();
+                    third.Start();
+                    Assert.True(SpinWait.SpinUntil(() => third.PlaybackState == PlayerState.Paused, 2000));
+                    third.CurrentTimestamp = T0 + 1200 * Ms;
+                    third.Resume();
+                    Assert.True(thirdLog.Stopped.Wait(5000));
                 }
             }
         }
