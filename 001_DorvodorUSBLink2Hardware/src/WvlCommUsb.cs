@@ -173,7 +173,7 @@ namespace Dorvodor.USBLink2.Hardware
 		public int Send(byte[] buffer, int offset, int length)
 		{
 			UInt32 txlen = 0;
-			short status = 0;
+			short status = -1;	// Stays -1, nothing sent, when no USB-Link2 driver is installed
 
 			// Send the data
 			if (this.usbDevice.IsUsblink3)
@@ -188,10 +188,6 @@ namespace Dorvodor.USBLink2.Hardware
 					status = Rp1210Api.RP1210_SendMessage(this.clientid, buffer, (short)length, 0, 0);
 				}
 			}
-			
-			// The requested length is returned whether or not the send succeeded, and also when no
-			// USB-Link2 driver is installed.
-			txlen = (uint)length;
 
 			if (status == 0)
 			{
@@ -232,11 +228,10 @@ namespace Dorvodor.USBLink2.Hardware
 				}
 
 				// The first 4 bytes of each read are dropped and the rest goes to buffer from
-				// index 0; offset is not used. A 10-byte read puts 6 bytes in buffer and returns
-				// 6.
+				// offset. A 10-byte read puts 6 bytes in buffer and returns 6.
 				if (rxlen > 4)
 				{
-					Array.Copy(tmpBuffer, 4, buffer, 0, rxlen-4);
+					Array.Copy(tmpBuffer, 4, buffer, offset, rxlen-4);
 
 					rxlen -= 4;
 					break;
@@ -248,6 +243,7 @@ namespace Dorvodor.USBLink2.Hardware
 					break;
 				}
 
+				rxlen = 0;
 				Thread.Sleep(50);
 				// Every retry adds 50 ms; the loop ends once the total passes ReceiveTimeout,
 				// about 41 tries at the default 2000. Time spent inside the read call itself is
@@ -256,7 +252,7 @@ namespace Dorvodor.USBLink2.Hardware
 			}
 			while (retries <= this.ReceiveTimeout);
 
-			// Returns a value from 1 to 4 unchanged when a short read arrives on the final try.
+			// A short read of 1 to 4 bytes on the final try returns 0, as nothing was copied.
 			return rxlen;
 		}
 		#endregion

@@ -2,6 +2,7 @@ using Dorvodor.USBLink2.Hardware;
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -47,6 +48,27 @@ namespace USBLink2.Tests
 
             File.WriteAllLines(usbl3, Settings("U3A0001", "Bay 7", "USB_WiFi"));
             WaitFor("USBLink3Changed U3A0001 Bay 7 2.10");
+        }
+
+        [Fact]
+        public void UsbCommReceivesAtTheOffsetAndReportsASendThatFailed()
+        {
+            string usbl3 = Adapter("usbl3.adapter", Settings("U3A0001", "Bay 4", "USB_WiFi"));
+            Environment.SetEnvironmentVariable("CULN3R32_ADAPTER", usbl3);
+            EventWaitHandle none = null;
+            var device = new UsbDevice(Rp1210ApiUsbl3.RP1210_ClientConnect(0, 11, "USBWIFISETTINGS", 1000, 1000, 0), true, ref none) { IsUsblink3 = true };
+            using (var comm = new WvlCommUsb(device))
+            {
+                // The serial number request; its reply (success byte and serial) goes after the first 4 bytes.
+                byte[] reply = new byte[20];
+                Assert.Equal(1, comm.Send(new byte[] { 0x10 }, 0, 1));
+                Assert.Equal(8, comm.Receive(reply, 4, 16));
+                Assert.Equal("\0\0\0\0\u0001U3A0001", Encoding.ASCII.GetString(reply, 0, 12));
+
+                File.Delete(usbl3);
+                Assert.Equal(0, comm.Send(new byte[] { 0x10 }, 0, 1));
+            }
+            Rp1210ApiUsbl3.RP1210_ClientDisconnect(device.RP1210ID);
         }
 
         [Fact]
