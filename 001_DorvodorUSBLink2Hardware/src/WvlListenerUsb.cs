@@ -165,8 +165,8 @@ namespace Dorvodor.USBLink2.Hardware
 				{
 					//If the program is not initialized close it
 					Process p = processes[0];
-					// Process.Close releases only this Process object, not the program it refers
-					// to; that program keeps running.
+					// Kill ends the program; Process.Close releases only this Process object.
+					p.Kill();
 					p.Close();
 				}
 			}
@@ -184,6 +184,7 @@ namespace Dorvodor.USBLink2.Hardware
 				{
 					//If the program is not initialized close it
 					Process p = processes[0];
+					p.Kill();
 					p.Close();
 				}
 			}
@@ -225,9 +226,9 @@ namespace Dorvodor.USBLink2.Hardware
 
 		public void Start()
 		{
-			// Each thread is created at most once; calling Start again while the fields are set
-			// does nothing.
-			if (USBLink2Manager.INLINE7DriversInstalled && (this.hardwareStatusThread == null))
+			// Each thread is created again only once it has ended; calling Start again while the
+			// threads run does nothing.
+			if (USBLink2Manager.INLINE7DriversInstalled && (this.hardwareStatusThread == null || !this.hardwareStatusThread.IsAlive))
 			{
 				this.m_bStop = false;
 				this.hardwareStatusThread = new Thread(this.HardwareStatus);
@@ -237,7 +238,7 @@ namespace Dorvodor.USBLink2.Hardware
 			}
 
 			// USB-Link3
-			if (this.usbl3HardwareStatusThread == null)
+			if (this.usbl3HardwareStatusThread == null || !this.usbl3HardwareStatusThread.IsAlive)
 			{
 				this.m_bStop = false;
 				this.usbl3HardwareStatusThread = new Thread(usbl3HardwareStatus);
@@ -246,7 +247,7 @@ namespace Dorvodor.USBLink2.Hardware
 				this.usbl3HardwareStatusThread.Start();
 			}
 
-			if (this.settingsChangeBroadcastListenerThread == null)
+			if (this.settingsChangeBroadcastListenerThread == null || !this.settingsChangeBroadcastListenerThread.IsAlive)
 			{
 				// The handles start unsignalled, so the listener reads nothing until
 				// StartBroadcastListener is set to true.
@@ -269,6 +270,7 @@ namespace Dorvodor.USBLink2.Hardware
 				Rp1210Api.RP1210_ClientDisconnect(this.clientID);	// Hope this will interrupt the Rp1210Api.RP1210_GetHardwareStatus() call!
 				this.hardwareStatusThread.Join();
 				this.hardwareStatusThread = null;
+				this.clientID = 128;	// Reconnect at the next Start
 			}
 
 			// USB-Link2
@@ -299,6 +301,7 @@ namespace Dorvodor.USBLink2.Hardware
 				Rp1210ApiUsbl3.RP1210_ClientDisconnect(this.usbl3ClientID);	// Hope this will interrupt the Rp1210Api.RP1210_GetHardwareStatus() call!
 				this.usbl3HardwareStatusThread.Join();
 				this.usbl3HardwareStatusThread = null;
+				this.usbl3ClientID = 128;	// Reconnect at the next Start
 			}
 
 			if (simulateDetach)
@@ -560,26 +563,31 @@ namespace Dorvodor.USBLink2.Hardware
 
 		protected virtual void OnSettingsChangedBroadcastMsgRecevied()
 		{
-			// Read without taking the list lock; the event is raised only when exactly one device
-			// is listed.
-			if (this.deviceList.Count == 1)
+			// Read under the list lock; the event is raised only when exactly one device is listed.
+			lock (this.deviceList)
 			{
-				UsbDevice wvlDevice = this.deviceList[0];
-				if ((wvlDevice != null) && (this.SettingsChangeBroadcastReceived != null))
+				if (this.deviceList.Count == 1)
 				{
-					this.SettingsChangeBroadcastReceived(this, new DeviceAttachedEventArgs(wvlDevice));
+					UsbDevice wvlDevice = this.deviceList[0];
+					if ((wvlDevice != null) && (this.SettingsChangeBroadcastReceived != null))
+					{
+						this.SettingsChangeBroadcastReceived(this, new DeviceAttachedEventArgs(wvlDevice));
+					}
 				}
 			}
 		}
 
 		protected virtual void OnUsbl3SettingsChangedBroadcastMsgRecevied()
 		{
-			if (this.usbl3DeviceList.Count == 1)
+			lock (this.usbl3DeviceList)
 			{
-				UsbDevice wvlDevice = this.usbl3DeviceList[0];
-				if ((wvlDevice != null) && (this.Usbl3SettingsChangeBroadcastReceived != null))
+				if (this.usbl3DeviceList.Count == 1)
 				{
-					this.Usbl3SettingsChangeBroadcastReceived(this, new DeviceAttachedEventArgs(wvlDevice));
+					UsbDevice wvlDevice = this.usbl3DeviceList[0];
+					if ((wvlDevice != null) && (this.Usbl3SettingsChangeBroadcastReceived != null))
+					{
+						this.Usbl3SettingsChangeBroadcastReceived(this, new DeviceAttachedEventArgs(wvlDevice));
+					}
 				}
 			}
 		}
@@ -593,14 +601,18 @@ namespace Dorvodor.USBLink2.Hardware
 		}
 
 		/// <summary>
-		/// The finalizer path does no work here; the client IDs are disconnected in the finalizer
-		/// itself.
+		/// Dispose also disconnects the client IDs that Stop left connected. The finalizer path
+		/// does no work here; the client IDs are disconnected in the finalizer itself.
 		/// </summary>
 		protected virtual void Dispose(bool disposing)
 		{
 			if (disposing)
 			{
 				this.Stop(false);
+				if (USBLink2Manager.INLINE7DriversInstalled && this.clientID <= 127)
+					USBLink2.Hardware.Rp1210Api.RP1210_ClientDisconnect(this.clientID);
+				if (this.usbl3ClientID <= 127)
+					Rp1210ApiUsbl3.RP1210_ClientDisconnect(this.usbl3ClientID);
 			}
 		}
 		#endregion IDisposable Members

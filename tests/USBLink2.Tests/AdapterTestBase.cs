@@ -88,7 +88,7 @@ namespace USBLink2.Tests
             this.Record(name, info.SerialNumber + " " + info.Name + " " + info.FirmwareVersion);
         }
 
-        private void Record(string name, string text)
+        protected void Record(string name, string text)
         {
             lock (this.events)
             {

@@ -51,6 +51,39 @@ namespace USBLink2.Tests
         }
 
         [Fact]
+        public void UsbListenerStartedAgainFindsBothKindsAndHearsBroadcasts()
+        {
+            string usbl3 = Adapter("usbl3.adapter", Settings("U3A0001", "Bay 4", "USB_WiFi"));
+            string usbl2 = Adapter("usbl2.adapter", Settings("L2B0002", "Bay 2", "CIL7_USB_Only"));
+            Environment.SetEnvironmentVariable("CULN3R32_ADAPTER", usbl3);
+            Environment.SetEnvironmentVariable("CIL7R32_ADAPTER", usbl2);
+            USBLink2Manager.CheckLegacyDriversInstalled();
+            int round = 1;
+            using (var listener = new WvlListenerUsb())
+            {
+                listener.DeviceAttached += (s, e) => Record("USB-Link2 attached", round.ToString());
+                listener.Usbl3DeviceAttached += (s, e) => Record("USB-Link3 attached", round.ToString());
+                listener.Usbl3SettingsChangeBroadcastReceived += (s, e) => Record("USB-Link3 changed", round.ToString());
+                listener.Start();
+                WaitFor("USB-Link2 attached 1");
+                WaitFor("USB-Link3 attached 1");
+
+                // USB-Link3 stopped alone; the USB-Link2 adapter detached meanwhile; then started again.
+                listener.StopUsbl3(false);
+                File.Delete(usbl2);
+                Thread.Sleep(2000);
+                round = 2;
+                File.WriteAllLines(usbl2, Settings("L2B0002", "Bay 2", "CIL7_USB_Only"));
+                listener.Start();
+                WaitFor("USB-Link2 attached 2");
+                WaitFor("USB-Link3 attached 2");
+                listener.StartBroadcastListener = true;
+                File.WriteAllLines(usbl3, Settings("U3A0001", "Bay 7", "USB_WiFi"));
+                WaitFor("USB-Link3 changed 2");
+            }
+        }
+
+        [Fact]
         public void UsbCommReceivesAtTheOffsetAndReportsASendThatFailed()
         {
             string usbl3 = Adapter("usbl3.adapter", Settings("U3A0001", "Bay 4", "USB_WiFi"));
