@@ -208,9 +208,12 @@ namespace Dorvodor.USBLink2.Hardware
         {
             List<USBLink2Info> selectedWvls = new List<USBLink2Info>();
 
-            foreach (KeyValuePair<string, USBLink2Info> kvp in this.usblink2s)
+            lock (this.usblink2s)
             {
-                selectedWvls.Add(kvp.Value);
+                foreach (KeyValuePair<string, USBLink2Info> kvp in this.usblink2s)
+                {
+                    selectedWvls.Add(kvp.Value);
+                }
             }
 
             return selectedWvls.ToArray();
@@ -220,9 +223,12 @@ namespace Dorvodor.USBLink2.Hardware
         {
             List<USBLink2Info> selectedWvls = new List<USBLink2Info>();
 
-            foreach (KeyValuePair<string, USBLink2Info> kvp in this.usblink3s)
+            lock (this.usblink3s)
             {
-                selectedWvls.Add(kvp.Value);
+                foreach (KeyValuePair<string, USBLink2Info> kvp in this.usblink3s)
+                {
+                    selectedWvls.Add(kvp.Value);
+                }
             }
 
             return selectedWvls.ToArray();
@@ -898,7 +904,7 @@ namespace Dorvodor.USBLink2.Hardware
                     selectedWvl = usblink2Info;
                 }
                 if (owner.InvokeRequired)
-                    owner.Invoke((MethodInvoker)(() => OnUsblink2Added(new Usblink2EventArgs(usblink2Info))));
+                    owner.BeginInvoke((MethodInvoker)(() => OnUsblink2Added(new Usblink2EventArgs(usblink2Info))));
                 else
                     OnUsblink2Added(new Usblink2EventArgs(usblink2Info));
             }
@@ -930,7 +936,7 @@ namespace Dorvodor.USBLink2.Hardware
 
                 // Invoke back on the form thread.
                 if (owner.InvokeRequired)
-                    owner.Invoke((MethodInvoker)(() => OnUsblink3Added(new Usblink2EventArgs(usblink2Info))));
+                    owner.BeginInvoke((MethodInvoker)(() => OnUsblink3Added(new Usblink2EventArgs(usblink2Info))));
                 else
                     OnUsblink3Added(new Usblink2EventArgs(usblink2Info));
             }
@@ -956,7 +962,7 @@ namespace Dorvodor.USBLink2.Hardware
             if (removeUsblink2)
             {
                 if (owner.InvokeRequired)
-                    owner.Invoke((MethodInvoker)(() => OnWvlRemoved(new Usblink2EventArgs(usblink2Info))));
+                    owner.BeginInvoke((MethodInvoker)(() => OnWvlRemoved(new Usblink2EventArgs(usblink2Info))));
                 else
                     OnWvlRemoved(new Usblink2EventArgs(usblink2Info));
             }
@@ -979,7 +985,7 @@ namespace Dorvodor.USBLink2.Hardware
 
                 // Invoke back on the form thread.
                 if (owner.InvokeRequired)
-                    owner.Invoke((MethodInvoker)(() => OnUsbl3Removed(new Usblink2EventArgs(usblink2Info))));
+                    owner.BeginInvoke((MethodInvoker)(() => OnUsbl3Removed(new Usblink2EventArgs(usblink2Info))));
                 else
                     OnUsbl3Removed(new Usblink2EventArgs(usblink2Info));
             }
@@ -1013,7 +1019,7 @@ namespace Dorvodor.USBLink2.Hardware
 
             // Invoke back on the form thread.
             if (owner.InvokeRequired)
-                owner.Invoke((MethodInvoker)(() => OnUsblink2Changed(new Usblink2EventArgs(usblink2Info))));
+                owner.BeginInvoke((MethodInvoker)(() => OnUsblink2Changed(new Usblink2EventArgs(usblink2Info))));
             else
                 OnUsblink2Changed(new Usblink2EventArgs(usblink2Info));
         }
@@ -1041,7 +1047,7 @@ namespace Dorvodor.USBLink2.Hardware
 
             // Invoke back on the form thread.
             if (owner.InvokeRequired)
-                owner.Invoke((MethodInvoker)(() => OnUsblink3Changed(new Usblink2EventArgs(usblink2Info))));
+                owner.BeginInvoke((MethodInvoker)(() => OnUsblink3Changed(new Usblink2EventArgs(usblink2Info))));
             else
                 OnUsblink3Changed(new Usblink2EventArgs(usblink2Info));
         }

@@ -67,9 +67,9 @@ namespace USBLink2.Tests
         /// A manager owned by a control on this thread, with every event recorded as
         /// "Event serial name firmware".
         /// </summary>
-        protected USBLink2Manager Manager(bool start = true)
+        protected USBLink2Manager Manager(bool start = true, Control owner = null)
         {
-            var manager = new USBLink2Manager(this.owner);
+            var manager = new USBLink2Manager(owner ?? this.owner);
             this.managers.Add(manager);
             manager.USBLink2Added += (s, e) => this.Record("USBLink2Added", e.USBLink2Info);
             manager.USBLink2Removed += (s, e) => this.Record("USBLink2Removed", e.USBLink2Info);

@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace USBLink2.Tests
@@ -103,6 +104,31 @@ namespace USBLink2.Tests
 
             WaitFor("USBLink2Removed W2C0003");
             Assert.InRange(silent.Elapsed.TotalSeconds, 8.5, 12.5);
+        }
+
+        [Fact]
+        public void ForcedTimeoutOnTheOwnersThreadWhileABeaconAddsAnAdapterDoesNotHang()
+        {
+            var done = new ManualResetEvent(false);
+            var gui = new Thread(() =>
+            {
+                var owner = new Control();
+                IntPtr handle = owner.Handle;
+                USBLink2Manager manager = Manager(true, owner);
+                StartStandIn(Wireless("W2C0003", "Bay 6"));
+                var other = new USBLink2Info { SerialNumber = "W9Z0009" };
+                DateTime end = DateTime.UtcNow.AddSeconds(15);
+                while (!Events.Any(e => e.StartsWith("USBLink2Added W2C0003")) && DateTime.UtcNow < end)
+                {
+                    Application.DoEvents();
+                    manager.ForceWirelessWvlTimeout(other);
+                }
+                done.Set();
+            }) { IsBackground = true };
+            gui.Start();
+
+            Assert.True(done.WaitOne(20000), "The owner's thread hangs");
+            Assert.Contains(Events, e => e.StartsWith("USBLink2Added W2C0003"));
         }
 
         [Fact]
