@@ -45,6 +45,11 @@ namespace Dorvodor.USBLink2.Hardware
 		/// The network socket to communicate on
 		/// </summary>
 		Socket socket = null;
+
+		/// <summary>
+		/// The timeouts given to the socket when Connect creates it
+		/// </summary>
+		int rx = RX_TIMEOUT, tx = TX_TIMEOUT;
 		#endregion
 
 		#region Constructors
@@ -105,14 +110,16 @@ namespace Dorvodor.USBLink2.Hardware
 		{
 			get
 			{
-				// These accessors throw while no socket exists, that is, before Connect or after
-				// Disconnect or a timed-out connect.
-				return socket.ReceiveTimeout;
+				// Kept while no socket exists, that is, before Connect or after Disconnect or a
+				// timed-out connect, and given to the socket Connect creates.
+				return this.rx;
 			}
 
 			set
 			{
-				socket.ReceiveTimeout = value;
+				this.rx = value;
+				if (socket != null)
+					socket.ReceiveTimeout = value;
 			}
 		}
 
@@ -123,12 +130,14 @@ namespace Dorvodor.USBLink2.Hardware
 		{
 			get
 			{
-				return socket.SendTimeout;
+				return this.tx;
 			}
 
 			set
 			{
-				socket.SendTimeout = value;
+				this.tx = value;
+				if (socket != null)
+					socket.SendTimeout = value;
 			}
 		}
 
@@ -156,8 +165,8 @@ namespace Dorvodor.USBLink2.Hardware
 				{
 					// Create connection
 					socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-					socket.ReceiveTimeout = RX_TIMEOUT;
-					socket.SendTimeout = TX_TIMEOUT;
+					socket.ReceiveTimeout = this.rx;
+					socket.SendTimeout = this.tx;
 				}
 
 				if (socket.Connected == false)
@@ -191,6 +200,8 @@ namespace Dorvodor.USBLink2.Hardware
 			}
 			catch (SocketException)
 			{
+				// A refused or failed connect leaves a socket that cannot connect again
+				Disconnect();
 			}
 			catch (Exception)
 			{
@@ -217,8 +228,15 @@ namespace Dorvodor.USBLink2.Hardware
 				{
 					// Shutdown and Disconnect run only on a connected socket; Close always runs
 					// and the field is cleared so Connect can rebuild it.
-					socket.Shutdown(SocketShutdown.Both);
-					socket.Disconnect(reuseSocket);
+					try
+					{
+						socket.Shutdown(SocketShutdown.Both);
+						socket.Disconnect(reuseSocket);
+					}
+					catch (SocketException)
+					{
+						// The peer reset the connection; the socket is still closed below
+					}
 				}
 				socket.Close();
 				socket = null;

@@ -132,6 +132,23 @@ namespace USBLink2.Tests
         }
 
         [Fact]
+        public void TcpTimeoutSetBeforeConnectIsUsed()
+        {
+            var server = new TcpListener(IPAddress.Loopback, 1717);
+            server.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            server.Start();
+            using (var comm = new WvlCommTcp(ThisMachine))
+            {
+                comm.ReceiveTimeout = 300;
+                comm.Connect();
+                Stopwatch wait = Stopwatch.StartNew();
+                Assert.Equal(0, comm.Receive(new byte[16], 0, 16));
+                Assert.InRange(wait.ElapsedMilliseconds, 200, 800);
+            }
+            server.Stop();
+        }
+
+        [Fact]
         public void BadBeaconsAndAdaptersThatDoNotAnswerAreIgnored()
         {
             USBLink2Manager manager = Manager();
