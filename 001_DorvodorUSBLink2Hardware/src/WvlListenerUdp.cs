@@ -65,11 +65,11 @@ namespace Dorvodor.USBLink2.Hardware
 
         public void Start()
         {
-            // Each thread is created only while its field is null, so calling Start again while
-            // running starts no extra threads.
+            // Each thread is created only while its field is null or the thread has ended, so
+            // calling Start again while running starts no extra threads.
             running = true;
 
-            if (listenThread == null)
+            if (listenThread == null || !listenThread.IsAlive)
             {
                 listenThread = new Thread(Listen);
                 listenThread.IsBackground = true;
@@ -134,16 +134,18 @@ namespace Dorvodor.USBLink2.Hardware
                     IPEndPoint listenPt = new IPEndPoint(IPAddress.Any, Port);
                     EndPoint endPt = new IPEndPoint(IPAddress.Any, 0);
 
-                    socket = new Socket(listenPt.Address.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
-                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
-                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                    socket.Bind(listenPt);
+                    // Stop may clear the field at any time, so this pass uses its own reference.
+                    Socket listenSocket = new Socket(listenPt.Address.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
+                    socket = listenSocket;
+                    listenSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
+                    listenSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                    listenSocket.Bind(listenPt);
 
                     while (retryListen && socket != null)
                     {
                         // A datagram longer than MaxBeaconSize makes ReceiveFrom throw on Windows,
                         // which takes the error path below.
-                        count = socket.ReceiveFrom(data, SocketFlags.None, ref endPt);
+                        count = listenSocket.ReceiveFrom(data, SocketFlags.None, ref endPt);
                         // Trailing NUL padding is dropped so that it does not end up in the last
                         // beacon field.
                         string sData = Encoding.ASCII.GetString(data, 0, count).TrimEnd('\0');
@@ -165,10 +167,16 @@ namespace Dorvodor.USBLink2.Hardware
                     }
                     else
                     {
-                        // Any other socket error is shown to the user and ends the listening
-                        // thread for good, since retryListen stays false.
+                        // Any other socket error is shown to the user; once it is closed the
+                        // socket is bound again while running.
                         MessageBox.Show(err.ErrorCode.ToString("x8") + " : " + err.Message.ToString());
+                        retryListen = running;
                     }
+                }
+                catch (ObjectDisposedException)
+                {
+                    //	Stop() closed the socket before it was used
+                    retryListen = running;
                 }
                 catch (ThreadAbortException)
                 {
