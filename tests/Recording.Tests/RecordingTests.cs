@@ -198,9 +198,10 @@ namespace Recording.Tests
                     // Paused, moved to the last batch and resumed, a third player stops.
                     var third = new Player(reader);
                     var thirdLog = new PlayerLog(third);
-                    third.SnapshotModuleUpdated += (sender, e) => third.Pause();
                     third.Start();
-                    Assert.True(SpinWait.SpinUntil(() => third.PlaybackState == PlayerState.Paused, 2000));
+                    Assert.True(thirdLog.First.Wait(2000));
+                    Thread.Sleep(100);
+                    third.Pause();
                     third.CurrentTimestamp = T0 + 1200 * Ms;
                     third.Resume();
                     Assert.True(thirdLog.Stopped.Wait(5000));
