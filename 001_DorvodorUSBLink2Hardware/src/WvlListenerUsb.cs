@@ -99,12 +99,6 @@ namespace Dorvodor.USBLink2.Hardware
 		/// </summary>
 		~WvlListenerUsb()
 		{
-			if (USBLink2Manager.INLINE7DriversInstalled && this.clientID <= 127)		//  if not initialized checkout and re-initialized
-				USBLink2.Hardware.Rp1210Api.RP1210_ClientDisconnect(this.clientID);
-
-			if (this.usbl3ClientID <= 127)
-				Rp1210ApiUsbl3.RP1210_ClientDisconnect(this.usbl3ClientID);
-
 			this.Dispose(false);
 		}
 		#endregion Constructor/Destructor
@@ -601,19 +595,21 @@ namespace Dorvodor.USBLink2.Hardware
 		}
 
 		/// <summary>
-		/// Dispose also disconnects the client IDs that Stop left connected. The finalizer path
-		/// does no work here; the client IDs are disconnected in the finalizer itself.
+		/// Both paths disconnect the client IDs that are still connected; Dispose stops the
+		/// threads first.
 		/// </summary>
 		protected virtual void Dispose(bool disposing)
 		{
 			if (disposing)
 			{
 				this.Stop(false);
-				if (USBLink2Manager.INLINE7DriversInstalled && this.clientID <= 127)
-					USBLink2.Hardware.Rp1210Api.RP1210_ClientDisconnect(this.clientID);
-				if (this.usbl3ClientID <= 127)
-					Rp1210ApiUsbl3.RP1210_ClientDisconnect(this.usbl3ClientID);
 			}
+
+			if (USBLink2Manager.INLINE7DriversInstalled && this.clientID <= 127)		//  if not initialized checkout and re-initialized
+				USBLink2.Hardware.Rp1210Api.RP1210_ClientDisconnect(this.clientID);
+
+			if (this.usbl3ClientID <= 127)
+				Rp1210ApiUsbl3.RP1210_ClientDisconnect(this.usbl3ClientID);
 		}
 		#endregion IDisposable Members
 	}
