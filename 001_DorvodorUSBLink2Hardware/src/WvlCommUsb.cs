@@ -172,7 +172,7 @@ namespace Dorvodor.USBLink2.Hardware
 		/// <returns>The number of bytes sent</returns>
 		public int Send(byte[] buffer, int offset, int length)
 		{
-			UInt32 txlen = 0;
+			int txlen = 0;
 			short status = -1;	// Stays -1, nothing sent, when no USB-Link2 driver is installed
 
 			// Send the data
@@ -191,10 +191,10 @@ namespace Dorvodor.USBLink2.Hardware
 
 			if (status == 0)
 			{
-				txlen = (uint)length;
+				txlen = length;
 			}
 
-			return (int)txlen;
+			return txlen;
 		}
 
 		/// <summary>
