@@ -206,32 +206,32 @@ namespace Dorvodor.USBLink2.Hardware
 
         public USBLink2Info[] GetDetectedUsblink2s()
         {
-            List<USBLink2Info> selectedWvls = new List<USBLink2Info>();
+            List<USBLink2Info> detectedWvls = new List<USBLink2Info>();
 
             lock (this.usblink2s)
             {
                 foreach (KeyValuePair<string, USBLink2Info> kvp in this.usblink2s)
                 {
-                    selectedWvls.Add(kvp.Value);
+                    detectedWvls.Add(kvp.Value);
                 }
             }
 
-            return selectedWvls.ToArray();
+            return detectedWvls.ToArray();
         }
 
         public USBLink2Info[] GetDetectedUsblink3s()
         {
-            List<USBLink2Info> selectedWvls = new List<USBLink2Info>();
+            List<USBLink2Info> detectedWvls = new List<USBLink2Info>();
 
             lock (this.usblink3s)
             {
                 foreach (KeyValuePair<string, USBLink2Info> kvp in this.usblink3s)
                 {
-                    selectedWvls.Add(kvp.Value);
+                    detectedWvls.Add(kvp.Value);
                 }
             }
 
-            return selectedWvls.ToArray();
+            return detectedWvls.ToArray();
         }
 
 
