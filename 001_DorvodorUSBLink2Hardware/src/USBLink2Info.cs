@@ -224,7 +224,7 @@ namespace Dorvodor.USBLink2.Hardware
 		}
 		#endregion
 
-		#region Dispatch
+		#region Wireless Network
 
 		/// <summary>
 		/// Gets or sets the SSID of the USB-Link2
