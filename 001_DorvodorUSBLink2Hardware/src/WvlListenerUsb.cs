@@ -315,7 +315,7 @@ namespace Dorvodor.USBLink2.Hardware
 		/// </summary>
 		private void HardwareStatus()
 		{
-			short ii = 0;
+			short status = 0;
 			byte[] clientInfo = new byte[16];
 			byte[] bCob = { 1 };
 
@@ -342,18 +342,18 @@ namespace Dorvodor.USBLink2.Hardware
 					{
 						// The last argument 0 asks for status without blocking; the later call
 						// with 1 blocks until the status changes.
-						ii = USBLink2.Hardware.Rp1210Api.RP1210_GetHardwareStatus(this.clientID, clientInfo, (short)clientInfo.Length, 0);
-						if (ii == 148)
+						status = USBLink2.Hardware.Rp1210Api.RP1210_GetHardwareStatus(this.clientID, clientInfo, (short)clientInfo.Length, 0);
+						if (status == 148)
 						{
 							break; //exit.
 						}
-						else if (ii == 142)
+						else if (status == 142)
 						{
 							this.DeviceDetach();
 							bCob[0] = 0;
 							Rp1210Api.RP1210_SendCommand(18, this.clientID, bCob, (short)bCob.Length);
 						}
-						else if ((ii == 0) && ((clientInfo[0] & 1) == 1))
+						else if ((status == 0) && ((clientInfo[0] & 1) == 1))
 						{
 							//The RP1210 device is available. Call your application's "attach" functionality
 							bCob[0] = 1;
@@ -368,10 +368,10 @@ namespace Dorvodor.USBLink2.Hardware
 						// After a detach the status is read again at once; a 0 result means
 						// another adapter is present, so the blocking lost-device check is
 						// skipped.
-						if (ii == 142)
+						if (status == 142)
 						{
-							ii = USBLink2.Hardware.Rp1210Api.RP1210_GetHardwareStatus(this.clientID, clientInfo, (short)clientInfo.Length, 0);
-							if (ii == 0)
+							status = USBLink2.Hardware.Rp1210Api.RP1210_GetHardwareStatus(this.clientID, clientInfo, (short)clientInfo.Length, 0);
+							if (status == 0)
 							{
 								//If another device is available continue the loop without checking to see if a device is lost.
 								continue;
@@ -379,8 +379,8 @@ namespace Dorvodor.USBLink2.Hardware
 						}
 
 						//See if the device is lost.
-						ii = USBLink2.Hardware.Rp1210Api.RP1210_GetHardwareStatus(this.clientID, clientInfo, (short)clientInfo.Length, 1);
-						if (ii == 128)
+						status = USBLink2.Hardware.Rp1210Api.RP1210_GetHardwareStatus(this.clientID, clientInfo, (short)clientInfo.Length, 1);
+						if (status == 128)
 						{
 							// Setting the ID to 128 sends the next pass into the reconnect branch.
 							this.clientID = 128; //Reset for next iteration.
@@ -402,7 +402,7 @@ namespace Dorvodor.USBLink2.Hardware
 		/// </summary>
 		private void usbl3HardwareStatus()
 		{
-			short ii = 0;
+			short status = 0;
 			byte[] clientInfo = new byte[16];
 			byte[] bCob = { 1 };
 
@@ -425,18 +425,18 @@ namespace Dorvodor.USBLink2.Hardware
 					// OK, now go into the loop and see what's up...
 					try
 					{
-						ii = Rp1210ApiUsbl3.RP1210_GetHardwareStatus(this.usbl3ClientID, clientInfo, (short)clientInfo.Length, 0);
-						if (ii == 148)
+						status = Rp1210ApiUsbl3.RP1210_GetHardwareStatus(this.usbl3ClientID, clientInfo, (short)clientInfo.Length, 0);
+						if (status == 148)
 						{
 							break; //exit.
 						}
-						else if (ii == 142)
+						else if (status == 142)
 						{
 							this.Usbl3DeviceDetach();
 							bCob[0] = 0;
 							Rp1210ApiUsbl3.RP1210_SendCommand(18, this.usbl3ClientID, bCob, (short)bCob.Length);
 						}
-						else if ((ii == 0) && ((clientInfo[0] & 1) == 1))
+						else if ((status == 0) && ((clientInfo[0] & 1) == 1))
 						{
 							//The RP1210 device is available. Call your application's "attach" functionality
 							bCob[0] = 1;
@@ -445,10 +445,10 @@ namespace Dorvodor.USBLink2.Hardware
 							Thread.Sleep(150);
 							this.Usbl3DeviceAttach();
 						}
-						if (ii == 142)
+						if (status == 142)
 						{
-							ii = Rp1210ApiUsbl3.RP1210_GetHardwareStatus(this.usbl3ClientID, clientInfo, (short)clientInfo.Length, 0);
-							if (ii == 0)
+							status = Rp1210ApiUsbl3.RP1210_GetHardwareStatus(this.usbl3ClientID, clientInfo, (short)clientInfo.Length, 0);
+							if (status == 0)
 							{
 								//If another device is available continue the loop without checking to see if a device is lost.
 								continue;
@@ -456,8 +456,8 @@ namespace Dorvodor.USBLink2.Hardware
 						}
 
 						//See if the device is lost.
-						ii = Rp1210ApiUsbl3.RP1210_GetHardwareStatus(this.usbl3ClientID, clientInfo, (short)clientInfo.Length, 1);
-						if (ii == 128)
+						status = Rp1210ApiUsbl3.RP1210_GetHardwareStatus(this.usbl3ClientID, clientInfo, (short)clientInfo.Length, 1);
+						if (status == 128)
 						{
 							this.usbl3ClientID = 128; //Reset for next iteration.
 							this.Usbl3DeviceDetach();
