@@ -169,7 +169,7 @@ namespace Dorvodor.USBLink2.Hardware
                     {
                         // Any other socket error is shown to the user; once it is closed the
                         // socket is bound again while running.
-                        MessageBox.Show(err.ErrorCode.ToString("x8") + " : " + err.Message.ToString());
+                        MessageBox.Show(err.ErrorCode.ToString("x8") + " : " + err.Message);
                         retryListen = running;
                     }
                 }
