@@ -344,7 +344,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
         private void OnPageNavigation<T>() where T : ViewModelBase
         {
             // Navigate to a new view model
-            CurrentPageViewModel = (ViewModelBase)this.navigationService.NavigateTo<T>();
+            CurrentPageViewModel = this.navigationService.NavigateTo<T>();
         }
 
         /// <summary>
