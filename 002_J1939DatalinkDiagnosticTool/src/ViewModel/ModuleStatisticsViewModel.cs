@@ -371,7 +371,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
             busStatisticsService.CanBusStatisticsUpdated -= BusStatisticsService_CanBusStatisticsUpdated;
             // A due time of -1 stops the timer without disposing it, so StartGraphing can restart
             // it.
-            timer.Change(-1, (int)TimerInterval);
+            timer.Change(Timeout.Infinite, (int)TimerInterval);
 
             // Channels are cleared on the UI thread; the next StartGraphing rebuilds them because
             // the count is then zero.
