@@ -19,8 +19,6 @@ namespace J1939DatalinkDiagnosticTool.View
 
         private void HandleNotificationMessageWithBoolContent(NotificationMessage<bool> message)
         {
-            // appClosing is computed here but nothing reads it.
-            bool appClosing = (message.Notification == NotificationTokens.ApplicationClosing);
         }
 
         private void DeleteMenuItem_Click(object sender, RoutedEventArgs e)

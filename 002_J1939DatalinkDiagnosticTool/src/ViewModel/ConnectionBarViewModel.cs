@@ -445,8 +445,6 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
 
         private void ResumePlayback()
         {
-            var xyz = SliderToolTip.CompareTo(PlaybackElapsedTime);
-
             playbackService.Resume();
         }
 

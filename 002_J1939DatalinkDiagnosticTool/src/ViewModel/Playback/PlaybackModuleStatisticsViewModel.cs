@@ -211,8 +211,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel.Playback
                 return;
             }
 
-            long xValue = xValueNew;
-            dataseries.Append(xValue, yValue);
+            dataseries.Append(xValueNew, yValue);
         }
 
         private void AddStatisticToDataSeries(SnapshotBusStatistics statistic)
