@@ -455,7 +455,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
                     break;
                 case "Leaving Playback Mode":
                     LeavePlaybackMode();
-                    EnterNomalMode();
+                    EnterNormalMode();
                     break;
                 case "Saving Recording Data":
                     recordingCompletedEvent.Reset();
@@ -478,7 +478,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
         /// Settings is selected before recording stops and the locator is cleaned up, so the user
         /// lands on the device setup page.
         /// </summary>
-        private void EnterNomalMode()
+        private void EnterNormalMode()
         {
             SelectAndExecuteCommand(typeof(SettingsViewModel));
 

@@ -88,7 +88,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
             this.moduleService = moduleService;
             this.moduleService.ModulesUpdated += ModuleService_ModulesUpdated;
             
-            var moduleStatistsicsViewModel = ViewModelLocator.ModuleStatisticsViewModel;
+            var moduleStatisticsViewModel = ViewModelLocator.ModuleStatisticsViewModel;
         }
 
         private void OnClearModuleTimeStamp()
