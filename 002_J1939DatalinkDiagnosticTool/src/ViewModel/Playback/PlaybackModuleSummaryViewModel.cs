@@ -44,12 +44,12 @@ namespace J1939DatalinkDiagnosticTool.ViewModel.Playback
             this.playbackService = playbackService;
             
             //initialize reference so that viewmodel locator goes ahead and constructs view models
-            var can2Bus = ViewModelLocator.PlaybackCanBusStatisticsViewModel;
+            var canBusStats = ViewModelLocator.PlaybackCanBusStatisticsViewModel;
             // Reading these properties is what triggers construction; the locals themselves are
             // never used.
             var moduleStats = ViewModelLocator.PlaybackModuleStatisticsViewModel;
             var moduleGraph = ViewModelLocator.PlaybackModuleGraphViewModel;
-            var snapshotSummary = ViewModelLocator.PlaybackGraphViewModel;
+            var canBusGraph = ViewModelLocator.PlaybackGraphViewModel;
         }
 
         //Lifecycle
