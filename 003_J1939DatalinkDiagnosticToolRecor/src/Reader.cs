@@ -106,7 +106,6 @@ namespace J1939DatalinkDiagnosticTool.Recording
 				LoadDataStatusChanged(this, new StringEventArgs(Strings.S_LOADHEADER));
 			string line;
 			StreamReader sr = null;
-			Dictionary<uint, SnapshotModule> modulesDictionary = new Dictionary<uint, SnapshotModule>();
 			SnapshotHeader returnHeader = new SnapshotHeader();
 			try
 			{
@@ -247,11 +246,7 @@ namespace J1939DatalinkDiagnosticTool.Recording
 						case "[MODULE_STATISTICS]":
 							if (LoadDataStatusChanged != null)
 								LoadDataStatusChanged(this, new StringEventArgs(Strings.S_LOADMODSTAT));
-							Task<string> lineTask = ReadModuleStatistics(sr);
-							await lineTask;
-
-							lineTask.Wait();
-							line = lineTask.Result;
+							line = await ReadModuleStatistics(sr);
 							break;
 					}
 				}

@@ -97,7 +97,7 @@ namespace J1939DatalinkDiagnosticTool.Recording
 			if (this.RecordingStopped != null)
 				this.RecordingStopped(this, null);
 
-			Task writeDataTask = Task.Run(() =>
+			await Task.Run(() =>
 			{
 				if (this.WriteDataStatusChanged != null)
 					this.WriteDataStatusChanged(this, new StringEventArgs(Strings.S_SAVEHEADER));
@@ -118,10 +118,6 @@ namespace J1939DatalinkDiagnosticTool.Recording
 				if (this.WriteDataStatusChanged != null)
 					this.WriteDataStatusChanged(this, new StringEventArgs(string.Empty));
 			});
-			await writeDataTask;
-
-			// The task has already completed after the await, so this returns at once.
-			writeDataTask.Wait();
 
 			// Collected data is cleared only after writing, so the writer must have finished with
 			// these lists.
