@@ -147,7 +147,7 @@ namespace J1939DatalinkDiagnosticTool.Recording
 		{
 			while (!string.IsNullOrEmpty(line))
 			{
-				fields = line.Split(new[] { '§' });
+				fields = line.Split(new[] { SnapshotFactory.kSplitter });
 				if (fields.Length == 2)
 				{
 					switch (fields[0])
@@ -216,7 +216,7 @@ namespace J1939DatalinkDiagnosticTool.Recording
 							line = await sr.ReadLineAsync();
 							while (!string.IsNullOrEmpty(line))
 							{
-								fields = line.Split(new[] { '§' });
+								fields = line.Split(new[] { SnapshotFactory.kSplitter });
 								if (fields.Length == 2)
 								{
 									switch (fields[0])
@@ -288,7 +288,7 @@ namespace J1939DatalinkDiagnosticTool.Recording
                 }
                 try
                 {
-                    fields = line.Split(new[] { '§' });
+                    fields = line.Split(new[] { SnapshotFactory.kSplitter });
                     if (fields.Length >= 10)
                     {
                         SnapshotModuleData moduleData = new SnapshotModuleData();
@@ -338,7 +338,7 @@ namespace J1939DatalinkDiagnosticTool.Recording
 				}
 				try
 				{
-					fields = line.Split(new[] { '§' });
+					fields = line.Split(new[] { SnapshotFactory.kSplitter });
 					if (fields.Length >= 11)
 					{
 						SnapshotBusStatistics snapshotBusStatistics = new SnapshotBusStatistics();
@@ -445,7 +445,7 @@ namespace J1939DatalinkDiagnosticTool.Recording
 				}
 				try
 				{
-					fields = line.Split(new[] { '§' });
+					fields = line.Split(new[] { SnapshotFactory.kSplitter });
 
 					// INFO: handle incomplete / corrupt lines.
 					if (fields.Length < 7)
