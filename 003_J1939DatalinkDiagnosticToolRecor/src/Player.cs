@@ -241,9 +241,9 @@ namespace J1939DatalinkDiagnosticTool.Recording
 
             // Time spent raising events is taken off the wait so playback keeps the recorded
             // pacing; Environment.TickCount has roughly 10 to 16 ms resolution.
-            int endTicks = Environment.TickCount - beginTicks;
+            int elapsedTicks = Environment.TickCount - beginTicks;
             // Clamped to zero since the events may take longer than the recorded gap.
-            sleepTime = Math.Max(sleepTime - endTicks, 0);
+            sleepTime = Math.Max(sleepTime - elapsedTicks, 0);
 
             this.timer.Change(sleepTime, Timeout.Infinite);
             // Pause or Stop may have come while the batch was raised; they set the state before
@@ -320,11 +320,11 @@ namespace J1939DatalinkDiagnosticTool.Recording
         /// </summary>
         private void RestartTimer()
         {
-            TimeSpan timeSpecFromEnd = new TimeSpan(this.previousTimestamp);
-            long previousTimestampInMs = (long)timeSpecFromEnd.TotalMilliseconds;
+            TimeSpan previousTimeSpan = new TimeSpan(this.previousTimestamp);
+            long previousTimestampInMs = (long)previousTimeSpan.TotalMilliseconds;
 
-            TimeSpan timeSpecFromStart = new TimeSpan(this.currentTimestamp);
-            long currentTimestampInMs = (long)timeSpecFromStart.TotalMilliseconds;
+            TimeSpan currentTimeSpan = new TimeSpan(this.currentTimestamp);
+            long currentTimestampInMs = (long)currentTimeSpan.TotalMilliseconds;
 
             long diff = currentTimestampInMs - previousTimestampInMs;
             this.timer.Change(EndOfRecording ? 0 : diff, Timeout.Infinite);
