@@ -1,4 +1,3 @@
-using J1939DatalinkDiagnosticTool.Interfaces;
 using System;
 using System.Collections.ObjectModel;
 

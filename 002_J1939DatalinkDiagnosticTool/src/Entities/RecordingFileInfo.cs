@@ -1,4 +1,3 @@
-using J1939DatalinkDiagnosticTool.Interfaces;
 using J1939DatalinkDiagnosticTool.Recording;
 using System.IO;
 

@@ -1,6 +1,5 @@
 using Abt.Controls.SciChart;
 using Abt.Controls.SciChart.Model.DataSeries;
-using Abt.Controls.SciChart.Visuals.Annotations;
 using Abt.Controls.SciChart.Visuals.Axes;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;

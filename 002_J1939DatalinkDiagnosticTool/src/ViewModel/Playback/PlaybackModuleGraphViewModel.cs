@@ -5,7 +5,6 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Threading;
 using J1939DatalinkDiagnosticTool.Entities;
-using J1939DatalinkDiagnosticTool.Entities.CanBusStatistics;
 using J1939DatalinkDiagnosticTool.Helper;
 using J1939DatalinkDiagnosticTool.Recording;
 using J1939DatalinkDiagnosticTool.Services;

@@ -1,6 +1,5 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using J1939DatalinkDiagnosticTool.Models;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using J1939DatalinkDiagnosticTool.Services;
