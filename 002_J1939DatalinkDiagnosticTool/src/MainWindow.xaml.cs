@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Media.Imaging;
 using GalaSoft.MvvmLight.Messaging;
+using J1939DatalinkDiagnosticTool.Entities;
 using J1939DatalinkDiagnosticTool.ViewModel;
 using GalaSoft.MvvmLight.Threading;
 
@@ -40,7 +41,7 @@ namespace J1939DatalinkDiagnosticTool
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {
             Vm.CloseWindowCommand.Execute(e);
-            Messenger.Default.Send(new NotificationMessage<bool>(true, "Application Closing"));
+            Messenger.Default.Send(new NotificationMessage<bool>(true, NotificationTokens.ApplicationClosing));
             base.OnClosing(e);
         }
 
@@ -67,9 +68,9 @@ namespace J1939DatalinkDiagnosticTool
         {
             switch (message.Notification)
             {
-                case "Enable Main Window":
-                case "Show CAN Bus Statistics View":
-                case "Show Module Summary View":
+                case NotificationTokens.EnableMainWindow:
+                case NotificationTokens.ShowCanBusStatisticsView:
+                case NotificationTokens.ShowModuleSummaryView:
                     // All three notifications toggle the whole window's IsEnabled from the bool
                     // content; any other notification text is ignored.
                     IsEnabled = message.Content;
@@ -81,10 +82,10 @@ namespace J1939DatalinkDiagnosticTool
         {
             switch (message.Notification)
             {
-                case "Show Busy Message":
+                case NotificationTokens.ShowBusyMessage:
                     ShowBusyMessage(message.Content);
                     break;
-                case "Hide Busy Message":
+                case NotificationTokens.HideBusyMessage:
                     HideBusyMessage();
                     break;
             }

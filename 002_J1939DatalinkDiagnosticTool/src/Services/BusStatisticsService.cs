@@ -70,7 +70,7 @@ namespace J1939DatalinkDiagnosticTool.Services
 
         private void HandleNotificationMessageWithBoolContent(NotificationMessage<bool> message)
         {
-            if (message.Notification == "Clear CAN Bus Statistics")
+            if (message.Notification == NotificationTokens.ClearCanBusStats)
             {
                 ClearData();
             }

@@ -128,13 +128,13 @@ namespace J1939DatalinkDiagnosticTool.Services
         {
             switch (message.Notification)
             {
-                case "Enable Playback Buttons":
+                case NotificationTokens.EnablePlaybackButtons:
                     {
                         this.ConnectionStatus = ConnectionStatus.Playback;
                         this.ConnectionType = ConnectionType.Playback;
                         break;
                     }
-                case "Leaving Playback Mode":
+                case NotificationTokens.LeavePlaybackMode:
                     {
                         this.ConnectionStatus = ConnectionStatus.None;
                         this.ConnectionType = ConnectionType.Disconnected;

@@ -224,7 +224,7 @@ namespace J1939DatalinkDiagnosticTool.Services
             this.snapshotPlayer.Start();
             this.resumeTickCount = Environment.TickCount;
             // Sent after playback starts, to dismiss the busy notification shown during loading.
-            Messenger.Default.Send(string.Empty, new GalaSoft.MvvmLight.Messaging.NotificationMessage("Hide Busy Message"));
+            Messenger.Default.Send(string.Empty, new GalaSoft.MvvmLight.Messaging.NotificationMessage(NotificationTokens.HideBusyMessage));
         }
 
         public void Stop()

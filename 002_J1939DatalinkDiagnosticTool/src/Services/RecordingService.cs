@@ -72,7 +72,7 @@ namespace J1939DatalinkDiagnosticTool.Services
         {
             if (this.recorder.Recording)
             {
-                Messenger.Default.Send(new NotificationMessage("Saving Recording Data"));
+                Messenger.Default.Send(new NotificationMessage(NotificationTokens.SavingRecordingData));
                 // Header stop time and elapsed time are set before Stop so they are in the header
                 // when the data is saved.
                 this.recorder.Header.StopRecordTime = DateTime.Now.ToString();
@@ -81,7 +81,7 @@ namespace J1939DatalinkDiagnosticTool.Services
                 await stopRecorder;
                 // The task has already completed after the await, so this Wait returns at once.
                 stopRecorder.Wait();
-                Messenger.Default.Send(new NotificationMessage("Saving Recording Data Complete"));
+                Messenger.Default.Send(new NotificationMessage(NotificationTokens.SavingRecordingDataComplete));
             }
 
             // Handlers are removed even when no recording was running, so calling this twice or
