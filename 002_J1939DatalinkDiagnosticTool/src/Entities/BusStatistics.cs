@@ -213,7 +213,7 @@ namespace J1939DatalinkDiagnosticTool.Entities {
                         {
                             // Parameter ids 1, 2 and 7 are skipped by the case above, so this test
                             // is only reached by other ids.
-                            if(configItem.Parameter == 1)
+                            if(configItem.Parameter == (uint)BusStatsParamId.TRANSMIT_ERROR_COUNT)
                             {
                                 hasParam1 = true;
                             }
@@ -284,15 +284,15 @@ namespace J1939DatalinkDiagnosticTool.Entities {
         }
 
         /// <summary>
-        /// Ids 80 to 83 are passed as raw numbers; only the first gets sub-items and is shown, and
-        /// the other three start hidden beneath it.
+        /// Of the four bus loads only the first gets sub-items and is shown, and the other three
+        /// start hidden beneath it.
         /// </summary>
         private void SetCanLoadStats()
         {
-            AddParameterIdToExtStats(nonClearableConfigs, 80, true, true);
-            AddParameterIdToExtStats(nonClearableConfigs, 81, false, false);
-            AddParameterIdToExtStats(nonClearableConfigs, 82, false, false);
-            AddParameterIdToExtStats(nonClearableConfigs, 83, false, false);
+            AddParameterIdToExtStats(nonClearableConfigs, (uint)BusStatsParamId.TOTAL_BUSLOAD, true, true);
+            AddParameterIdToExtStats(nonClearableConfigs, (uint)BusStatsParamId.RECEIVE_BUSLOAD, false, false);
+            AddParameterIdToExtStats(nonClearableConfigs, (uint)BusStatsParamId.TRANSMIT_BUSLOAD, false, false);
+            AddParameterIdToExtStats(nonClearableConfigs, (uint)BusStatsParamId.CLIENTID_TRANSMIT_BUSLOAD, false, false);
         }
 
         /// <summary>
@@ -300,9 +300,9 @@ namespace J1939DatalinkDiagnosticTool.Entities {
         /// </summary>
         private void SetCanErrorsStats()
         {
-            AddParameterIdToExtStats(clearableConfigs, 7, true, true);
-            AddParameterIdToExtStats(clearableConfigs, 1, false, false);
-            AddParameterIdToExtStats(clearableConfigs, 2, false, false);
+            AddParameterIdToExtStats(clearableConfigs, (uint)BusStatsParamId.TOTAL_CAN_ERRORS, true, true);
+            AddParameterIdToExtStats(clearableConfigs, (uint)BusStatsParamId.TRANSMIT_ERROR_COUNT, false, false);
+            AddParameterIdToExtStats(clearableConfigs, (uint)BusStatsParamId.RECEIVE_ERROR_COUNT, false, false);
         }
 
         /// <summary>
