@@ -78,8 +78,8 @@ namespace J1939DatalinkDiagnosticTool.Entities
         public uint Family()
         {
             //Masking with 0xFFFFF0FF and 0xFFFF0FFF zeros out bits 15 to 8.
-            return (ModelNumber & 0xFFFFF0FF
-                      & 0xFFFF0FFF);
+            return (ModelNumber & CableModels.CableLengthMask
+                      & CableModels.YearDateMask);
         }
 
         /// <summary>
@@ -88,7 +88,7 @@ namespace J1939DatalinkDiagnosticTool.Entities
         /// </summary>
         public bool IsValid()
         {
-            return (ModelNumber != uint.MaxValue);
+            return (ModelNumber != CableModels.InvalidCable);
         }
 
         /// <summary>
