@@ -254,8 +254,8 @@ namespace J1939DatalinkDiagnosticTool.Entities {
 
             if (paramItem.Parameter == paramId)
             {
-                ExtendedStatistics extStat = new ExtendedStatistics(StatName((BusStatsParamId)(int)paramItem.Parameter),
-                    (BusStatsParamId)(int)paramItem.Parameter) { IsVisible = isVisible, HasSubItems = hasSubItems };
+                ExtendedStatistics extStat = new ExtendedStatistics(StatName((BusStatsParamId)paramItem.Parameter),
+                    (BusStatsParamId)paramItem.Parameter) { IsVisible = isVisible, HasSubItems = hasSubItems };
                 // Rows with sub-items start collapsed.
                 if (hasSubItems)
                 {

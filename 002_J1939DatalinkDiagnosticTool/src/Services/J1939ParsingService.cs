@@ -218,7 +218,7 @@ namespace J1939DatalinkDiagnosticTool.Services
             // The bytes are assembled little-endian: data[0] is the lowest byte of the NAME.
             for (byte i = 0; i < data.Length; i++)
             {
-                retVal |= (ulong)((ulong)(data[i]) << (byte)(8 * i));
+                retVal |= (ulong)data[i] << (8 * i);
             }
 
             return retVal;
