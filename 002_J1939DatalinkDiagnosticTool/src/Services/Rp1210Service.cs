@@ -43,8 +43,7 @@ namespace J1939DatalinkDiagnosticTool.Services
         #region Methods
         public IVendorInfo[] ReadAllVendorInfo()
         {
-            IVendorInfo[] vendorInfo = VendorInfo.ReadAllVendorInfo();
-            return vendorInfo;
+            return VendorInfo.ReadAllVendorInfo();
         }
 
         /// <summary>
