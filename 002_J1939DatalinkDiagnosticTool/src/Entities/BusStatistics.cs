@@ -161,7 +161,7 @@ namespace J1939DatalinkDiagnosticTool.Entities {
         public BusStatistics()
         {
             // Set once parameter id 1 is met, after which errorStatsOffset stops growing.
-            bool hasParam1 = false;
+            bool hasTransmitErrorCount = false;
 
             // These two calls go first so their summary rows sit at the head of ExtStats; the
             // loops below skip the same ids to avoid adding them twice.
@@ -209,13 +209,13 @@ namespace J1939DatalinkDiagnosticTool.Entities {
                         // The offset grows for each clearable stat added until one with parameter
                         // id 1 is seen; if id 1 never reaches this branch, every added stat
                         // counts.
-                        if(!hasParam1)
+                        if(!hasTransmitErrorCount)
                         {
                             // Parameter ids 1, 2 and 7 are skipped by the case above, so this test
                             // is only reached by other ids.
                             if(configItem.Parameter == (uint)BusStatsParamId.TRANSMIT_ERROR_COUNT)
                             {
-                                hasParam1 = true;
+                                hasTransmitErrorCount = true;
                             }
                             else
                             {

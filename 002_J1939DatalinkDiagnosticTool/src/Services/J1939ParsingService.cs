@@ -179,7 +179,7 @@ namespace J1939DatalinkDiagnosticTool.Services
             // at 9.
             List<byte> tempHoldName = message.GetRange((8 + 1) + 1, 8);
 
-            ulong tempr = GetNameValue(tempHoldName.ToArray());
+            ulong nameRawData = GetNameValue(tempHoldName.ToArray());
 
             var dtNewECU = new Ecu
             {
@@ -189,7 +189,7 @@ namespace J1939DatalinkDiagnosticTool.Services
                 ModuleDescription = SourceAddressDescriptions.SourceAddresses.GetDescription(tempSourceAddress),
                 NAME = new CanBusName
                 {
-                    RawData = tempr
+                    RawData = nameRawData
                 },
 
                 ClaimAddressFirstTimestampInMs = messageTimeStampInMs,
