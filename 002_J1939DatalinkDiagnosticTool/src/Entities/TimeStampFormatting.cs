@@ -14,11 +14,11 @@ namespace J1939DatalinkDiagnosticTool.Entities
             //3,600,000ms is an hour.
             //60,000ms is a minute.
 
-            ushort hours = (ushort)(messageTimeStampInMs / 0x36EE80);
+            ushort hours = (ushort)(messageTimeStampInMs / 3600000);
             // Minutes and seconds are taken modulo 60 so they stay 0-59 under the larger unit.
-            ushort minutes = (ushort)((messageTimeStampInMs / 0xEA60) % 60);
-            ushort seconds = (ushort)((messageTimeStampInMs / 0x3E8) % 60);
-            ushort milliseconds = (ushort)(messageTimeStampInMs % 0x3E8);
+            ushort minutes = (ushort)((messageTimeStampInMs / 60000) % 60);
+            ushort seconds = (ushort)((messageTimeStampInMs / 1000) % 60);
+            ushort milliseconds = (ushort)(messageTimeStampInMs % 1000);
 
             string hoursStr = string.Format("{0:G}", hours);
             string minutesStr = string.Format("{0:G}", minutes);
