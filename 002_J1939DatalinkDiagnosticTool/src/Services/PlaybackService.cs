@@ -208,9 +208,7 @@ namespace J1939DatalinkDiagnosticTool.Services
             this.snapshotReader = new Reader();
             this.snapshotReader.LoadDataStatusChanged += this.OnLoadDataStatusChanged;
             // Load status events are forwarded through LoadStatusChanged while the file loads.
-            var loadFilesTask = this.snapshotReader.Load(recordingFile);
-            await loadFilesTask;
-            loadFilesTask.Wait();
+            await this.snapshotReader.Load(recordingFile);
             
             this.snapshotPlayer = new Player(this.snapshotReader);
             this.PlaybackStarted?.Invoke(this, EventArgs.Empty);

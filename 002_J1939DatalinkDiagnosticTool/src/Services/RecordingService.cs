@@ -77,10 +77,7 @@ namespace J1939DatalinkDiagnosticTool.Services
                 // when the data is saved.
                 this.recorder.Header.StopRecordTime = DateTime.Now.ToString();
                 this.recorder.Header.ElapsedTime = this.ElapsedTime;
-                var stopRecorder = this.recorder.Stop();
-                await stopRecorder;
-                // The task has already completed after the await, so this Wait returns at once.
-                stopRecorder.Wait();
+                await this.recorder.Stop();
                 Messenger.Default.Send(new NotificationMessage(NotificationTokens.SavingRecordingDataComplete));
             }
 
