@@ -126,7 +126,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
         {
             // Asks another listener to clear the statistics; this view model does no clearing
             // itself.
-            Messenger.Default.Send(new NotificationMessage<bool>(true, "Clear CAN Bus Statistics"));
+            Messenger.Default.Send(new NotificationMessage<bool>(true, NotificationTokens.ClearCanBusStats));
         }
         #endregion
 

@@ -305,23 +305,23 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
                     UpdateButtonVisibility();
                     // The busy overlay shown by the Connecting state is hidden here. The main
                     // window is re-enabled after OnConnect disabled it.
-                    Messenger.Default.Send(new NotificationMessage<string>(string.Empty, "Hide Busy Message"));
-                    Messenger.Default.Send(new NotificationMessage<bool>(true, "Enable Main Window"));
+                    Messenger.Default.Send(new NotificationMessage<string>(string.Empty, NotificationTokens.HideBusyMessage));
+                    Messenger.Default.Send(new NotificationMessage<bool>(true, NotificationTokens.EnableMainWindow));
                     break;
                 case ConnectionType.Connecting:
-                    Messenger.Default.Send(new NotificationMessage<string>(Strings.Connecting + "...", "Show Busy Message"));
+                    Messenger.Default.Send(new NotificationMessage<string>(Strings.Connecting + "...", NotificationTokens.ShowBusyMessage));
                     StatusText = Strings.Connecting;
                     StatusText2 = string.Empty;
                     break;
                 case ConnectionType.Disconnecting:
-                    Messenger.Default.Send(new NotificationMessage<string>(Strings.Disconnecting + "...", "Show Busy Message"));
+                    Messenger.Default.Send(new NotificationMessage<string>(Strings.Disconnecting + "...", NotificationTokens.ShowBusyMessage));
                     StatusText = Strings.Disconnecting;
                     StatusText2 = string.Empty;
                     break;
                 case ConnectionType.Disconnected:
                     // The busy overlay from Disconnecting, or from a failed connect, is hidden
                     // before any error dialog from SetConnectionStatus appears.
-                    Messenger.Default.Send(new NotificationMessage<string>(string.Empty, "Hide Busy Message"));
+                    Messenger.Default.Send(new NotificationMessage<string>(string.Empty, NotificationTokens.HideBusyMessage));
                     RaisePropertyChanged(() => Connected);
                     StatusText = Strings.Disconnected;
                     StatusText2 = string.Empty;
@@ -347,7 +347,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
             // Modules discovered on the bus are dropped on disconnect, which also makes
             // StartRecording unavailable until new modules arrive.
             moduleService.ClearModules();
-            Messenger.Default.Send(new NotificationMessage<bool>(true, "Enable Main Window"));
+            Messenger.Default.Send(new NotificationMessage<bool>(true, NotificationTokens.EnableMainWindow));
         }
 
         /// <summary>
@@ -389,12 +389,12 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
             {
                 // Only these notifications change inPlaybackMode. Any other message still triggers
                 // a visibility refresh.
-                case "Enable Playback Buttons":
+                case NotificationTokens.EnablePlaybackButtons:
                     inPlaybackMode = true;
                     break;
-                case "Disable Playback Buttons":
+                case NotificationTokens.DisablePlaybackButtons:
                 // Both messages leave playback mode and stop the playback service.
-                case "Leaving Playback Mode":
+                case NotificationTokens.LeavePlaybackMode:
                     inPlaybackMode = false;
                     playbackService.Exit();
                     break;
@@ -425,7 +425,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
         {
             // Only the main window is disabled here. The actual connect is started through
             // ScanCommand.
-            Messenger.Default.Send(new NotificationMessage<bool>(false, "Enable Main Window"));
+            Messenger.Default.Send(new NotificationMessage<bool>(false, NotificationTokens.EnableMainWindow));
         }
 
         private void StartRecording()
@@ -453,7 +453,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
             playbackService.Exit();
             // Other listeners, including this class, receive this message and clear inPlaybackMode
             // and call Exit again.
-            Messenger.Default.Send(new NotificationMessage("Leaving Playback Mode"));
+            Messenger.Default.Send(new NotificationMessage(NotificationTokens.LeavePlaybackMode));
             StatusText2 = string.Empty;
             UpdateButtonVisibility();
         }
@@ -468,14 +468,14 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
             // from scratch.
             if (playbackService.ResumeTimestamp == 0)
             {
-                Messenger.Default.Send(new NotificationMessage<string>(Strings.LoadingData + "...", "Show Busy Message"));
+                Messenger.Default.Send(new NotificationMessage<string>(Strings.LoadingData + "...", NotificationTokens.ShowBusyMessage));
                 // Without a selected file with a name, the overlay is hidden and the user is told
                 // no file is chosen.
                 if (recordingsViewModel.SelectedFile != null && !string.IsNullOrEmpty(recordingsViewModel.SelectedFile.FileInformation.Name))
                 {
                     await playbackService.Start(recordingsViewModel.SelectedFile.FileInformation.FullName);
-                    Messenger.Default.Send(new NotificationMessage("Enter Playback Mode"));
-                    Messenger.Default.Send(new NotificationMessage<string>(string.Empty, "Hide Busy Message"));
+                    Messenger.Default.Send(new NotificationMessage(NotificationTokens.EnterPlaybackMode));
+                    Messenger.Default.Send(new NotificationMessage<string>(string.Empty, NotificationTokens.HideBusyMessage));
 
                     // The slider bounds can only be set after Start has finished loading, because
                     // they come from the total playback time.
@@ -484,7 +484,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
                 else
                 {
                     StatusText2 = Strings.NoFileSelected;
-                    Messenger.Default.Send(new NotificationMessage<string>(string.Empty, "Hide Busy Message"));
+                    Messenger.Default.Send(new NotificationMessage<string>(string.Empty, NotificationTokens.HideBusyMessage));
                 }
             }
             else if (playbackService.ResumeTimestamp == playbackService.EndTimestamp)
@@ -501,17 +501,17 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
         {
             if (!string.IsNullOrEmpty(e.DisplayString))
             {
-                Messenger.Default.Send(new NotificationMessage<string>(e.DisplayString, "Show Busy Message"));
+                Messenger.Default.Send(new NotificationMessage<string>(e.DisplayString, NotificationTokens.ShowBusyMessage));
             }
             else
             {
-                Messenger.Default.Send(new NotificationMessage<string>(string.Empty, "Hide Busy Message"));
+                Messenger.Default.Send(new NotificationMessage<string>(string.Empty, NotificationTokens.HideBusyMessage));
             }
         }
 
         private void PlaybackService_LoadStatusChanged(object sender, StringEventArgs e)
         {
-            Messenger.Default.Send(new NotificationMessage<string>(e.DisplayString, "Show Busy Message"));
+            Messenger.Default.Send(new NotificationMessage<string>(e.DisplayString, NotificationTokens.ShowBusyMessage));
         }
 
         private void UpdateSliderBar()

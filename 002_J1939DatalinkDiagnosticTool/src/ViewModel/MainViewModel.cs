@@ -438,11 +438,11 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
             // Any other text is shown as the busy message.
             if (string.IsNullOrEmpty(e.DisplayString))
             {
-                MessengerInstance.Send(new NotificationMessage<string>(string.Empty, "Hide Busy Message"));
+                MessengerInstance.Send(new NotificationMessage<string>(string.Empty, NotificationTokens.HideBusyMessage));
             }
             else
             {
-                MessengerInstance.Send(new NotificationMessage<string>(e.DisplayString, "Show Busy Message"));
+                MessengerInstance.Send(new NotificationMessage<string>(e.DisplayString, NotificationTokens.ShowBusyMessage));
             }
         }
 
@@ -450,21 +450,21 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
         {
             switch (message.Notification)
             {
-                case "Enter Playback Mode":
+                case NotificationTokens.EnterPlaybackMode:
                     EnterPlaybackMode();
                     break;
-                case "Leaving Playback Mode":
+                case NotificationTokens.LeavePlaybackMode:
                     LeavePlaybackMode();
                     EnterNormalMode();
                     break;
-                case "Saving Recording Data":
+                case NotificationTokens.SavingRecordingData:
                     recordingCompletedEvent.Reset();
                     break;
                 // This is the second half of the close-while-connected path. The flag is only set
                 // after the disconnect has begun, so a save that completes during normal use does
                 // not close the application. A save that completes before the disconnect has
                 // finished leaves the shutdown to the Disconnected state.
-                case "Saving Recording Data Complete":
+                case NotificationTokens.SavingRecordingDataComplete:
                     recordingCompletedEvent.Set();
                     if (closeOnDisconnect && connectionService.ConnectionType == ConnectionType.Disconnected)
                     {

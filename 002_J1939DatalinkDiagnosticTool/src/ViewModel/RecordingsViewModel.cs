@@ -119,7 +119,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
         /// </summary>
         private async void RefreshFileList()
         {
-            MessengerInstance.Send(new NotificationMessage<string>(Strings.LoadingRecordingFiles, "Show Busy Message"));
+            MessengerInstance.Send(new NotificationMessage<string>(Strings.LoadingRecordingFiles, NotificationTokens.ShowBusyMessage));
             // CheckBeginInvokeOnUI runs the action at once when already on the UI thread.
             // Otherwise it queues the action to the UI thread.
             DispatcherHelper.CheckBeginInvokeOnUI(() => { RecordingsFiles.Clear(); });
@@ -139,8 +139,8 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
                     });
             }
 
-            Messenger.Default.Send(new NotificationMessage("Enable Playback Buttons"));
-            Messenger.Default.Send(new NotificationMessage<string>(string.Empty, "Hide Busy Message"));
+            Messenger.Default.Send(new NotificationMessage(NotificationTokens.EnablePlaybackButtons));
+            Messenger.Default.Send(new NotificationMessage<string>(string.Empty, NotificationTokens.HideBusyMessage));
         }
 
         /// <summary>
@@ -151,11 +151,11 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
         {
             if (string.IsNullOrEmpty(e.DisplayString))
             {
-                MessengerInstance.Send(new NotificationMessage<string>(e.DisplayString, "Hide Busy Message"));
+                MessengerInstance.Send(new NotificationMessage<string>(e.DisplayString, NotificationTokens.HideBusyMessage));
                 return;
             }
 
-            MessengerInstance.Send(new NotificationMessage<string>(e.DisplayString, "Show Busy Message"));
+            MessengerInstance.Send(new NotificationMessage<string>(e.DisplayString, NotificationTokens.ShowBusyMessage));
         }
 
         /// <summary>

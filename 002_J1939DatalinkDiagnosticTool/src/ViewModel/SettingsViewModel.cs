@@ -433,7 +433,7 @@ namespace J1939DatalinkDiagnosticTool.ViewModel
 
         private void OnViewActivated()
         {
-            Messenger.Default.Send(new NotificationMessage("Leaving Playback Mode"));
+            Messenger.Default.Send(new NotificationMessage(NotificationTokens.LeavePlaybackMode));
             //if the vendor list gets cleared lets repopulate it
             if ((Vendors == null) || (Vendors.Count == 0))
             {
