@@ -1,4 +1,3 @@
-using Dorvodor.Nx3Message;
 using Dorvodor.Rp1210Api.Ioctl;
 using System;
 using System.Collections.Generic;

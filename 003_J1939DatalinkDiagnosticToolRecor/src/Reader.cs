@@ -1,4 +1,3 @@
-using J1939DatalinkDiagnosticTool.Forms;
 using Dorvodor.Rp1210Api.Ioctl;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using J1939DatalinkDiagnosticTool.Forms;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -30,7 +30,3 @@ namespace J1939DatalinkDiagnosticTool.Recording
         public string DisplayString { get; private set; }
     }
 }
-
-namespace J1939DatalinkDiagnosticTool.Forms { }
-
-namespace Dorvodor.Nx3Message { }
