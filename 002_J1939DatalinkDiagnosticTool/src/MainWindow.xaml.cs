@@ -30,7 +30,7 @@ namespace J1939DatalinkDiagnosticTool
             // sent with that recipient token still reach this handler.
             Messenger.Default.Register<DialogMessage>(Application.Current, HandleDialogMessage);
             Messenger.Default.Register<NotificationMessage<bool>>(this, HandleNotificationMessageWithBoolContent);
-            Messenger.Default.Register<NotificationMessage<string>>(this, HandleNotificationMesageWithStringContent);
+            Messenger.Default.Register<NotificationMessage<string>>(this, HandleNotificationMessageWithStringContent);
         }
 
         /// <summary>
@@ -78,7 +78,7 @@ namespace J1939DatalinkDiagnosticTool
             }
         }
 
-        private void HandleNotificationMesageWithStringContent(NotificationMessage<string> message)
+        private void HandleNotificationMessageWithStringContent(NotificationMessage<string> message)
         {
             switch (message.Notification)
             {

@@ -98,7 +98,7 @@ namespace Diagnostic.Tests
             List<byte> message;
             while ((message = rp1210.ReadMessages(client)) != null)
             {
-                parsing.ParseMessasge(message);
+                parsing.ParseMessage(message);
             }
         }
 
@@ -273,7 +273,7 @@ namespace Diagnostic.Tests
             // The claim: timestamp, PGN, priority, source and destination, and the 8-byte NAME.
             var claim = this.rp1210.ReadMessages(client);
             Assert.Equal(18, claim.Count);
-            ServiceLocator.Current.GetInstance<IJ1939ParsingService>().ParseMessasge(claim);
+            ServiceLocator.Current.GetInstance<IJ1939ParsingService>().ParseMessage(claim);
 
             ReadAndParse(this.rp1210, client);
 

@@ -9,7 +9,7 @@ namespace J1939DatalinkDiagnosticTool.Entities
     {
         private bool? lastIsCommunicating;
 
-        public double MaxMessageTimoutLengthInMs { get; set; }
+        public double MaxMessageTimeoutLengthInMs { get; set; }
 
         public int VendorTimestampWeight { get; set; }
         
@@ -29,8 +29,8 @@ namespace J1939DatalinkDiagnosticTool.Entities
         {
             get
             {
-                var isCommunicating = this.MessageTimeStampDelta <= this.MaxMessageTimoutLengthInMs
-                    && new TimeSpan(DateTime.Now.Ticks - this.CurrentSystemDateTimeTicks).TotalMilliseconds <= this.MaxMessageTimoutLengthInMs;
+                var isCommunicating = this.MessageTimeStampDelta <= this.MaxMessageTimeoutLengthInMs
+                    && new TimeSpan(DateTime.Now.Ticks - this.CurrentSystemDateTimeTicks).TotalMilliseconds <= this.MaxMessageTimeoutLengthInMs;
 
                 // The first read has nothing to compare against, so UpdateNeeded keeps its
                 // previous value.

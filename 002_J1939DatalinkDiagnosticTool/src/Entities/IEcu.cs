@@ -13,7 +13,7 @@ namespace J1939DatalinkDiagnosticTool.Entities
     /// <summary>
     /// The maximum numver of ms this module transitted between messages
     /// </summary>
-    double MaxMessageTimoutLengthInMs { get; set; }
+    double MaxMessageTimeoutLengthInMs { get; set; }
 
     /// <summary>
     /// As time stamps are tracked per channel, use the channel to weight it so we have a unique time stamp

@@ -11,6 +11,6 @@ namespace J1939DatalinkDiagnosticTool.Services
     /// <summary>
     /// Returns whether the message was parsed.
     /// </summary>
-    bool ParseMessasge(List<byte> message);
+    bool ParseMessage(List<byte> message);
   }
 }

@@ -50,7 +50,7 @@ namespace J1939DatalinkDiagnosticTool.Services
         #endregion
 
         #region Public Methods
-        public bool ParseMessasge(List<byte> message)
+        public bool ParseMessage(List<byte> message)
         {
             // A message needs at least 9 bytes, because index 8 holds the source address. An
             // 8-byte message passes this check and then throws.
@@ -116,7 +116,7 @@ namespace J1939DatalinkDiagnosticTool.Services
                 Channel = rp1210Service.ConnectedChannel,
                 ModuleDescription = SourceAddressDescriptions.SourceAddresses.GetDescription(sourceAddress),
                 CurrentMessageTimeStampInMs = messageTimeStampInMs,
-                MaxMessageTimoutLengthInMs = 1000
+                MaxMessageTimeoutLengthInMs = 1000
             };
 
             // The module is added on the UI dispatcher, because the module collection is bound to
@@ -196,7 +196,7 @@ namespace J1939DatalinkDiagnosticTool.Services
                 CurrentMessageTimeStampInMs = messageTimeStampInMs,
                 ClaimAddressCurrentMessageTimestampInMs = messageTimeStampInMs,
 
-                MaxMessageTimoutLengthInMs = 1000,
+                MaxMessageTimeoutLengthInMs = 1000,
                 ClaimAddressUpdated = true
             };
 

@@ -147,7 +147,7 @@ namespace J1939DatalinkDiagnosticTool.Services
 
                 isFound = false;
                 waitTime = 0.0;
-                this.j1939ParsingService.ParseMessasge(messages);
+                this.j1939ParsingService.ParseMessage(messages);
             }
         }
     }
