@@ -1279,8 +1279,6 @@ namespace Dorvodor.USBLink2.Hardware
                 usblink3.ConnectionType = Usblink2ConnectionType.Usb;
                 usblink3.Usbl3Device = connectedUsbDevices[0];
                 usblink3.IsUsblink3 = true;
-                // Turns the broadcast listener on before reading the settings.
-                wvlListenerUsb.StartBroadcastListener = true;
                 if (GetWvlConfiguration(usblink3))
                 {
                     lock (usblink3s)
@@ -1302,6 +1300,10 @@ namespace Dorvodor.USBLink2.Hardware
                     RemoveUsbl3(usblink3);
                     usblink3 = null; // This is to remove the USBLink3
                 }
+
+                // Turns the broadcast listener on once the settings are read, so that it takes
+                // none of the replies meant for the read.
+                wvlListenerUsb.StartBroadcastListener = true;
             }
         }
 
@@ -1316,8 +1318,6 @@ namespace Dorvodor.USBLink2.Hardware
 
                 usbWvl.ConnectionType = Usblink2ConnectionType.Usb;
                 usbWvl.UsbDevice = connectedUsbDevices[0];
-
-                wvlListenerUsb.StartBroadcastListener = true;
 
                 if (GetWvlConfiguration(usbWvl))
                 {
@@ -1334,6 +1334,8 @@ namespace Dorvodor.USBLink2.Hardware
                     RemoveWvl(usbWvl);
                     usbWvl = null;
                 }
+
+                wvlListenerUsb.StartBroadcastListener = true;
             }
         }
 
